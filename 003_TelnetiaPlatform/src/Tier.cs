@@ -1,0 +1,13 @@
+namespace Telnetia.Platform;
+
+public enum Tier
+{
+    /// <summary>
+    /// Only Free is treated specially by the reporter. The tier name is sent lower-cased, so
+    /// renaming a member changes the report.
+    /// </summary>
+    Free = 0,
+    Trial = 1,
+    Pro = 2,
+    Advanced = 3
+}

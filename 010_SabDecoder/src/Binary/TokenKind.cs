@@ -1,0 +1,25 @@
+namespace SabDecoder.Binary;
+
+public enum TokenKind
+{
+    Int,
+    Double,
+    String,
+    LiteralString,
+    Logical,
+    Pointer,
+    Identifier,
+    IdentifierPrefix,
+    SubtypeStart,
+    SubtypeEnd,
+    RecordEnd,
+    Position,
+    Vector,
+    Date,
+    Enum,
+    /// <summary>
+    /// Not produced by SabTokenReader.
+    /// </summary>
+    Word,
+    Number,
+}
