@@ -9,5 +9,7 @@ public enum Tier
     Free = 0,
     Trial = 1,
     Pro = 2,
-    Advanced = 3
+    Advanced = 3,
+    /// <summary>A stored licence that the service refused.</summary>
+    Unlicensed = 4
 }

@@ -39,6 +39,9 @@ public sealed record IntersectionCurve(ICurve BasisCurve, ISurface Surface1, ISu
 /// <summary>Curve expressed in the 2D parameter space of its parent surface.</summary>
 public sealed record ParametricCurve(ISurface ParentSurface, ICurve TwoD) : ICurve;
 
+/// <summary>Loop — a closed chain of edge uses bounding a face.</summary>
+public interface ILoop : IBrepNode { }
+
 // ---------------------------------------------------------------------------
 // Edge — connects two vertices along a support curve
 // ---------------------------------------------------------------------------
@@ -86,6 +89,9 @@ public interface IFace : IBrepNode
 // ---------------------------------------------------------------------------
 // Analytic surfaces
 // ---------------------------------------------------------------------------
+
+/// <summary>Surface geometry.</summary>
+public interface ISurface { }
 
 /// <summary>Planar surface — an infinite plane defined by an <see cref="AxisPlacement"/>.</summary>
 public sealed record PlaneSurface(AxisPlacement Axis) : ISurface;

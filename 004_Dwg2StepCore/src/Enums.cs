@@ -52,6 +52,8 @@ public enum GeomKind : byte
     Face,
     Shell,
     Solid,
+    Vertex,
+    Body,
 }
 
 /// <summary>Orientation flag for an edge-within-loop or face-within-shell use.</summary>

@@ -25,9 +25,9 @@ public interface ISidedHint { bool DoubleSided { get; } }
 public interface IPCurveCarrier
 {
     /// <summary>
-    /// The pcurve of this node on the given surface record.
+    /// The pcurve of this node on the given surface record; null where it has none.
     /// </summary>
-    BSplineCurve PCurveOn(int surfaceRecord);
+    BSplineCurve? PCurveOn(int surfaceRecord);
 }
 
 public interface ISurfaceRecord { int SurfaceRecord { get; } }

@@ -14,7 +14,7 @@ public interface IBrepNode
     GeomKind Kind { get; }
 
     /// <summary>Topology/parametric sub-records as (node, orientation) pairs.</summary>
-    IReadOnlyList<(IBrepNode Node, Orientation Orientation)> Children { get; }
+    IReadOnlyList<(IBrepNode Node, Orientation Sense)> Children { get; }
 
     /// <summary>
     /// The emitted STEP item for this node; null until emitted.

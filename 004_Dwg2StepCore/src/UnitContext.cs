@@ -13,26 +13,3 @@ public sealed record UnitContext(LengthUnit Length, AngleUnit Angle, double Unce
     public static UnitContext MillimetresRadians(double uncertainty = 1e-7)
         => new(LengthUnit.Millimetre, AngleUnit.Radian, uncertainty);
 }
-
-/// <summary>The length units Dwg2Step understands.</summary>
-public enum LengthUnit
-{
-    /// <summary>
-    /// Listed first, so it is value 0 and what default(LengthUnit) gives; reordering members
-    /// changes every numeric value.
-    /// </summary>
-    Millimetre,
-    Metre,
-    Inch,
-    Foot,
-}
-
-/// <summary>Angle units.</summary>
-public enum AngleUnit
-{
-    /// <summary>
-    /// Value 0, so default(AngleUnit) is Radian, matching MillimetresRadians.
-    /// </summary>
-    Radian,
-    Degree,
-}
