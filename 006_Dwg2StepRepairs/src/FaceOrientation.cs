@@ -67,8 +67,7 @@ namespace Dwg2Step.Repairs
                 // A miss under 1e-6 already fits, and one over 0.1 is taken as a different circle,
                 // so only small absolute mismatches are repaired.
                 if (best < 1e-6 || best > 0.1) continue;
-                var moved = cone.Axis;
-                moved.Origin = rim.Axis.Origin;
+                var moved = cone.Axis with { Origin = rim.Axis.Origin };
                 var na = moved;
                 // Direction and reference stay as they were. Only the origin moves, and the radius
                 // there is the rim's radius whichever sign matched.

@@ -285,7 +285,7 @@ public sealed partial class MicroTopology
                             {
                                 other.Edges[k] = first;
                                 if (flipped)
-                                    other.Senses[k] = other.Senses[k] == Core.Orientation.Forward ? Core.Orientation.Reverse : Core.Orientation.Forward;
+                                    other.Senses[k] = other.Senses[k] == Core.Orientation.Forward ? Core.Orientation.Reversed : Core.Orientation.Forward;
                             }
                         }
                     }
@@ -974,7 +974,7 @@ public sealed partial class MicroTopology
     {
         static IVertex From(IEdge edge, Core.Orientation sense) => sense != Core.Orientation.Forward ? edge.End : edge.Start;
         static IVertex To(IEdge edge, Core.Orientation sense) => sense != Core.Orientation.Forward ? edge.Start : edge.End;
-        static Core.Orientation Flip(Core.Orientation sense) => sense != Core.Orientation.Forward ? Core.Orientation.Forward : Core.Orientation.Reverse;
+        static Core.Orientation Flip(Core.Orientation sense) => sense != Core.Orientation.Forward ? Core.Orientation.Forward : Core.Orientation.Reversed;
         static bool Near(IVertex va, IVertex vb) => va == vb || SeamFrame.Dist(va.Point, vb.Point) <= 0.01;
         static string P(IVertex vertex) => $"({vertex.Point.X:F4},{vertex.Point.Y:F4},{vertex.Point.Z:F4})";
 
@@ -1459,7 +1459,7 @@ public sealed partial class MicroTopology
             return null;
         // The inbound walk starts from its end at the contact, and the outbound walk from its
         // start there, so equal arc lengths move both away from the contact.
-        EdgeWalk pin = EdgeWalk.From(ein, sin == Core.Orientation.Reverse), pout = EdgeWalk.From(eout, sout == Core.Orientation.Forward);
+        EdgeWalk pin = EdgeWalk.From(ein, sin == Core.Orientation.Reversed), pout = EdgeWalk.From(eout, sout == Core.Orientation.Forward);
         // Distance between the walks at the same arc length, less the 10 um wedge width.
         double Gap(double s) => SeamFrame.Dist(pin.At(s).P, pout.At(s).P) - 1e-2;
         if (pin == null || pout == null)

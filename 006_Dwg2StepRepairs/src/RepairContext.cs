@@ -45,8 +45,7 @@ public sealed class RepairContext
     public void Warn(string message) => _warn(message);
 
     /// <summary>
-    /// Every face and loop reachable from the body, in document order. A mesh or
-    /// display-subset node carries no topology and is passed over wholesale.
+    /// Every face and loop reachable from the body, in document order.
     /// </summary>
     private void Collect(IBrepNode node, NodeImpl? shell)
     {
@@ -59,9 +58,8 @@ public sealed class RepairContext
             // are gathered.
             return;
         }
-        if (node.Kind is GeomKind.DB_MESH or GeomKind.DISPLAY_SUBSET) return;
         var owner = node as NodeImpl;
         foreach (var (child, _) in node.Children)
-            Collect(child, node.Kind == GeomKind.ACIS_SHELL ? owner : shell);
+            Collect(child, node.Kind == GeomKind.Shell ? owner : shell);
     }
 }

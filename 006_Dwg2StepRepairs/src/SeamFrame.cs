@@ -154,7 +154,7 @@ public sealed class SeamFrame
                 break;
             case BSplineCurve bs:
                 if (!EdgeRange(bs, e, out double lo, out double hi)) return null;
-                if (sense == Orientation.Backward) (lo, hi) = (hi, lo);
+                if (sense == Orientation.Reversed) (lo, hi) = (hi, lo);
                 var (tmin, tmax) = Nurbs.Domain(bs);
                 double np = tmax - tmin;
                 for (int i = 0; i <= 24; i++)

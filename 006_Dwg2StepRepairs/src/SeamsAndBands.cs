@@ -145,14 +145,14 @@ public sealed class SeamsAndBands
             // the B-to-A side, then the seam forward; loop B takes the other parts, so the bridge
             // and seam are each used once per direction across the two loops.
             foreach (var (e1, s1) in chainAB.Take(cutAB)) { edgesA.Add(e1); sensesA.Add(s1); }
-            edgesA.Add(bridge); sensesA.Add(Orientation.Reverse);
+            edgesA.Add(bridge); sensesA.Add(Orientation.Reversed);
             foreach (var (e1, s1) in chainBA.Skip(cutBA)) { edgesA.Add(e1); sensesA.Add(s1); }
             edgesA.Add(seamEdge); sensesA.Add(Orientation.Forward);
 
             var edgesB = new List<IEdge>();
             var sensesB = new List<Orientation>();
             foreach (var (e1, s1) in chainAB.Skip(cutAB)) { edgesB.Add(e1); sensesB.Add(s1); }
-            edgesB.Add(seamEdge); sensesB.Add(Orientation.Reverse);
+            edgesB.Add(seamEdge); sensesB.Add(Orientation.Reversed);
             foreach (var (e1, s1) in chainBA.Take(cutBA)) { edgesB.Add(e1); sensesB.Add(s1); }
             edgesB.Add(bridge); sensesB.Add(Orientation.Forward);
 
@@ -331,7 +331,7 @@ public sealed class SeamsAndBands
             }
             // The slit is walked to the apex and back, making a single closed loop that still
             // encloses the apex.
-            slitted.Add(slit); slittedSenses.Add(Orientation.Reverse);
+            slitted.Add(slit); slittedSenses.Add(Orientation.Reversed);
             slitted.Add(slit); slittedSenses.Add(Orientation.Forward);
             var newRim = new LoopImpl(slitted.ToArray(), slittedSenses.ToArray());
             _ctx.Loops.Add(newRim);
@@ -419,7 +419,7 @@ public sealed class SeamsAndBands
             int dirA = wraps[0].Item2 > 0 ? 1 : -1;
             // A reversed face traverses its loops the other way, so the winding-based direction
             // flips with it.
-            if (face.Sense == Orientation.Reverse) dirA = -dirA;
+            if (face.Sense == Orientation.Reversed) dirA = -dirA;
 
             // Geometric side check: the direction of la's edge leaving the seam vertex, crossed
             // with the outward tube normal there, decides which way the seam runs round.
@@ -447,7 +447,7 @@ public sealed class SeamsAndBands
                                           axis.Origin.Item2 + torus.MajorRadius * radialDir.Item2,
                                           axis.Origin.Item3 + torus.MajorRadius * radialDir.Item3);
                         Vec normal = (p.Item1 - tubeCenter.Item1, p.Item2 - tubeCenter.Item2, p.Item3 - tubeCenter.Item3);
-                        if (face.Sense == Orientation.Reverse) normal = (-normal.Item1, -normal.Item2, -normal.Item3);
+                        if (face.Sense == Orientation.Reversed) normal = (-normal.Item1, -normal.Item2, -normal.Item3);
                         Vec cross = (normal.Item2 * tangent.Item3 - normal.Item3 * tangent.Item2,
                                      normal.Item3 * tangent.Item1 - normal.Item1 * tangent.Item3,
                                      normal.Item1 * tangent.Item2 - normal.Item2 * tangent.Item1);
@@ -532,7 +532,7 @@ public sealed class SeamsAndBands
         // lb from the cut point to itself, then up the seam again, using each seam edge once in
         // each direction.
         add(la, seam.Value.laIdx);                 // ends at seam.vertex
-        for (int k = seamPath.Count - 1; k >= 0; k--) { edges.Add(seamPath[k]); senses.Add(Orientation.Reverse); }   // seam back to the cut point
+        for (int k = seamPath.Count - 1; k >= 0; k--) { edges.Add(seamPath[k]); senses.Add(Orientation.Reversed); }   // seam back to the cut point
         add(lb, DAB);                              // round lb, ending at the cut point
         foreach (var e in seamPath) { edges.Add(e); senses.Add(Orientation.Forward); }                             // seam back to seam.vertex
         var merged = new LoopImpl(edges.ToArray(), senses.ToArray());
