@@ -22,4 +22,10 @@ public enum TokenKind
     /// </summary>
     Word,
     Number,
+    /// <summary>
+    /// Packed triples that FieldCursor accepts in place of a position or vector; not produced by
+    /// SabTokenReader.
+    /// </summary>
+    Vector32,
+    Position64,
 }
