@@ -129,7 +129,8 @@ public sealed class SabTokenReader
             case SabTag.RecordEnd:
                 return new SabToken(TokenKind.RecordEnd, offset);
             case SabTag.LiteralString:
-                return new SabToken(TokenKind.LiteralString, offset) { Text = ReadString(ReadByte()) };
+                // A 4-byte length, as in the transform text that AutoCAD writes.
+                return new SabToken(TokenKind.LiteralString, offset) { Text = ReadString(ReadRawInt32()) };
             case SabTag.LongLiteralString:
                 // A negative 32-bit length is rejected in ReadString.
                 return new SabToken(TokenKind.LiteralString, offset) { Text = ReadString(ReadRawInt32()) };

@@ -248,7 +248,7 @@ internal sealed class EntityParser
         FieldCursor f = c;
         if (c.Peek().Kind is TokenKind.String or TokenKind.LiteralString)
         {
-            List<SabToken> tokens = new SatTextTokenizer("transform " + c.ReadString()).ReadRecordTokens(out _)
+            List<SabToken> tokens = new SatTextTokenizer("transform " + c.ReadString() + " #").ReadRecordTokens(out _)
                 ?? throw c.Error("Empty transform text");
             f = new FieldCursor(tokens, 1, _profile);
         }

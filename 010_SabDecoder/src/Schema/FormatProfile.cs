@@ -3,8 +3,8 @@ using SabDecoder.Records;
 namespace SabDecoder.Schema;
 
 /// <summary>
-/// Which optional fields a file writes, chosen from its save version (and, for the few fields only
-/// binary files carry, from its encoding).
+/// Which optional fields a file writes, chosen from its save version. Text and binary files of one
+/// version carry the same fields.
 /// </summary>
 public sealed class FormatProfile
 {
@@ -12,7 +12,6 @@ public sealed class FormatProfile
     public const int AsmVersion = 21800;
 
     public int Version { get; init; }
-    public bool IsBinary { get; init; }
 
     /// <summary>Every record carries an entity id after its attribute pointer from ACIS 7.0 on.</summary>
     public bool HasEntityId => Version >= 700;
@@ -20,16 +19,16 @@ public sealed class FormatProfile
     public bool HasPatternPointer => Version >= 700;
     /// <summary>Edges carry their parameters and convexity from ACIS 5.0 (tolerant modelling) on.</summary>
     public bool EdgeHasParameters => Version >= 500;
-    /// <summary>Binary files write an integer after a coedge's loop and after a vertex's edge.</summary>
-    public bool CoedgeAndVertexHaveInt => IsBinary;
+    /// <summary>ASM files write an integer after a coedge's loop and after a vertex's edge.</summary>
+    public bool CoedgeAndVertexHaveInt => Version >= AsmVersion;
 
     public bool SubtypesHaveVersion => Version >= AsmVersion;
     public bool SweepWrittenAsVector => Version >= AsmVersion;
     public bool OffsetSurfaceExtraFlags => Version >= AsmVersion;
     public bool BlendSupportExtraFields => Version >= AsmVersion;
     public bool IntCurHasTrailingInt => Version >= AsmVersion;
-    public bool ParIntCurSurfaceAsLogicals => IsBinary;
+    public bool ParIntCurSurfaceAsLogicals => Version >= AsmVersion;
 
     public static FormatProfile ForFile(SabFile file) =>
-        new() { Version = file.Header.VersionNumber, IsBinary = file.Header.IsBinary };
+        new() { Version = file.Header.VersionNumber };
 }

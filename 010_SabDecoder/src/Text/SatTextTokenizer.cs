@@ -189,6 +189,9 @@ public sealed class SatTextTokenizer
 	{
 		while (p < line.Length && line[p] == ' ')
 			p++;
+		// From version 7.0 on the count is written as "@33".
+		if (p < line.Length && line[p] == '@')
+			p++;
 		int start = p;
 		while (p < line.Length && char.IsDigit(line[p]))
 			p++;
