@@ -330,7 +330,7 @@ public static class Nurbs
         {
             var src = P[span - p + j];
             double w = rat ? bs.Weights![span - p + j] : 1.0;
-            d[j] = new Vec4(src.x * w, src.y * w, src.z * w, w);
+            d[j] = new Vec4(src.X * w, src.Y * w, src.Z * w, w);
         }
         for (int r = 1; r <= p; r++)
             for (int j = p; j >= r; j--)
@@ -382,7 +382,7 @@ public static class Nurbs
         {
             double w = src.Weights != null ? src.Weights[i] : 1.0;
             var p = src.ControlPoints[i];
-            Pw[i] = new Vec4(p.x * w, p.y * w, p.z * w, w);
+            Pw[i] = new Vec4(p.X * w, p.Y * w, p.Z * w, w);
         }
         return Pw;
     }

@@ -65,8 +65,8 @@ public static class SplineTranslation
         // is treated as non-rational.
         bool rational = bs.Rational && bs.Weights.Count == cps.Length;
         return new CoreBSplineCurve(bs.Degree, cps, bs.Knots.ToArray(), Clamped(bs.Multiplicities),
-            isPeriodic: bs.Form != BSplineForm.Open,
-            rational: rational, weights: rational ? bs.Weights.ToArray() : null);
+            Closed: bs.Form != SplineForm.Open,
+            Rational: rational, Weights: rational ? bs.Weights.ToArray() : null);
     }
 
     public static CoreBSplineSurface? Convert(SabBSplineSurface? bs)
@@ -90,7 +90,7 @@ public static class SplineTranslation
         return new CoreBSplineSurface(bs.UDegree, bs.VDegree, cps,
             bs.UKnots.ToArray(), bs.VKnots.ToArray(),
             Clamped(bs.UMultiplicities), Clamped(bs.VMultiplicities),
-            bs.UForm != BSplineForm.Open, bs.VForm != BSplineForm.Open,
+            bs.UForm != SplineForm.Open, bs.VForm != SplineForm.Open,
             rational, w);
     }
 

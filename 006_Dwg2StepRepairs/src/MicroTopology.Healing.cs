@@ -83,7 +83,7 @@ public sealed partial class MicroTopology
         int i = 0, j = 1;
         for (int a = 0; a < n; a++)
             for (int b = a + 1; b < n; b++)
-                if (SeamFrame.Dist(From(loop, a), From(loop, b)) > SeamFrame.Dist(From(loop, i), From(loop, j)))
+                if (SeamFrame.Dist(From(loop, a).Point, From(loop, b).Point) > SeamFrame.Dist(From(loop, i).Point, From(loop, j).Point))
                     (i, j) = (a, b);
         List<(double X, double Y, double Z)> Points(int from, int to)
         {

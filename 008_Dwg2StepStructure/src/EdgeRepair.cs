@@ -1,6 +1,7 @@
 using Dwg2Step.Core;
 using Dwg2Step.CurveMaths;
 using SabDecoder.Model;
+using BSplineCurve = Dwg2Step.Core.BSplineCurve;
 
 namespace Dwg2Step.Structure;
 
