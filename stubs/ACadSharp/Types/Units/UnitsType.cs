@@ -1,0 +1,24 @@
+// Stand-in for ACadSharp's UnitsType (the ACadSharp package is not served by the registry here).
+namespace ACadSharp.Types.Units;
+
+/// <summary>Drawing units, valued by the <c>$INSUNITS</c> codes.</summary>
+public enum UnitsType : short
+{
+    Unitless = 0,
+    Inches = 1,
+    Feet = 2,
+    Miles = 3,
+    Millimeters = 4,
+    Centimeters = 5,
+    Meters = 6,
+    Kilometers = 7,
+    Microinches = 8,
+    Mils = 9,
+    Yards = 10,
+    Angstroms = 11,
+    Nanometers = 12,
+    Microns = 13,
+    Decimeters = 14,
+    Decameters = 15,
+    Hectometers = 16,
+}
