@@ -63,7 +63,7 @@ public sealed class ConversionEngine
 
         // Abandoned solids are kept here, so the inspection counts everything the extractor can
         // see.
-        var solids = DwgSolidExtractor.Extract(document, skipAbandoned: false, notes: warnings);
+        var solids = DwgSolidExtractor.Extract(document, includeUninstantiatedBlocks: true, diagnostics: warnings);
 
         int solidCount = 0, surfaceCount = 0, bodyCount = 0, nesting = 0;
         var blocks = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -331,7 +331,7 @@ public sealed class ConversionEngine
 internal sealed class DrawingPart(string name, List<IBrepNode> bodies) : IProduct
 {
     public string Name => name;
-    public RepVariant Variant => RepVariant.BrepSolid;
+    public RepVariant Variant => RepVariant.AdvancedBrep;
     public int BodyCount => bodies.Count;
     public IBrepNode Body(int i) => bodies[i];
     public int ComponentCount => 0;

@@ -8,6 +8,7 @@ using ACadSharp.Tables;
 using SabDecoder.Binary;
 using SabDecoder.Model;
 using XYZ = CSMath.XYZ;
+using Entity = ACadSharp.Entities.Entity;
 
 namespace SabDecoder.Dwg;
 
