@@ -73,7 +73,7 @@ public sealed class StepWriter
         sb.Append(StepBuilder.Str(opts.Originator)).Append(',');
         // The authorization field is always written as an empty string.
         sb.Append("'');\n");
-        sb.Append("FILE_SCHEMA(('AUTOMOTIVE_DESIGN { 1 0 10303 214 1 1 1 1 }'));\n");
+        sb.Append("FILE_SCHEMA((").Append(StepBuilder.Str(opts.Ap.SchemaIdentifier())).Append("));\n");
         sb.Append("ENDSEC;\n");
     }
 }
