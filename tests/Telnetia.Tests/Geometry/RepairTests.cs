@@ -1,0 +1,150 @@
+using Dwg2Step.Core;
+using Dwg2Step.Repairs;
+using Dwg2Step.Structure;
+using Telnetia.Convert;
+
+namespace Telnetia.Tests.Geometry;
+
+/// <summary>The repair steps that read DWG2STEP_* switches; they run alone, since the switches are process-wide.</summary>
+[CollectionDefinition(nameof(RepairSwitches), DisableParallelization = true)]
+public sealed class RepairSwitches;
+
+/// <summary>RepairPipeline.Run and its switches on a built hemisphere.</summary>
+[Collection(nameof(RepairSwitches))]
+public sealed class RepairPipelineTests
+{
+    private static (FaceImpl Sphere, FaceImpl Disc, List<string> Warnings) RunOnHemisphere(string? switchName = null)
+    {
+        ISolid body = SatText.Build(SatText.Hemisphere).Body!;
+        var warnings = new List<string>();
+        if (switchName != null)
+            Environment.SetEnvironmentVariable(switchName, "0");
+        try
+        {
+            RepairPipeline.Run(body, warnings.Add);
+        }
+        finally
+        {
+            if (switchName != null)
+                Environment.SetEnvironmentVariable(switchName, null);
+        }
+        List<FaceImpl> faces = SatText.Faces(body);
+        return (faces.Single(f => f.Surface is SphericalSurface), faces.Single(f => f.Surface is PlaneSurface), warnings);
+    }
+
+    [Fact]
+    public void The_pipeline_splits_the_rim_of_a_one_loop_sphere_face_and_records_its_bound_orientation()
+    {
+        var (sphere, disc, _) = RunOnHemisphere();
+
+        // The closed circle is cut at the point opposite its vertex, in both faces that use it.
+        LoopImpl rim = (LoopImpl)Assert.Single(sphere.Loops);
+        Assert.Equal(2, rim.Edges.Count);
+        Assert.Equal(rim.Edges.ToHashSet(), ((LoopImpl)Assert.Single(disc.Loops)).Edges.ToHashSet());
+        Assert.Contains(rim.Edges, e => SatText.Near(e.End.Point, (-10, 0, 0)));
+        Assert.NotNull(sphere.BoundOrientations);
+    }
+
+    [Theory]
+    [InlineData("DWG2STEP_SPLIT_RIMS")]
+    [InlineData("DWG2STEP_SPHERE_ORIENT")]
+    public void A_switch_set_to_0_leaves_its_step_out(string switchName)
+    {
+        var (sphere, _, _) = RunOnHemisphere(switchName);
+
+        Assert.Equal(switchName == "DWG2STEP_SPLIT_RIMS" ? 1 : 2, ((LoopImpl)sphere.Loops[0]).Edges.Count);
+        Assert.Equal(switchName == "DWG2STEP_SPHERE_ORIENT", sphere.BoundOrientations == null);
+    }
+}
+
+/// <summary>The micro-topology repairs on planar sheets: sliver welding, unpinching and touching-loop joins.</summary>
+[Collection(nameof(RepairSwitches))]
+public sealed class MicroTopologyTests
+{
+    private static (List<FaceImpl> Faces, List<string> Warnings) Repair(string sat, Action<MicroTopology> step)
+    {
+        ISolid body = SatText.Build(sat).Body!;
+        var warnings = new List<string>();
+        step(new MicroTopology(new RepairContext(body, warnings.Add)));
+        return (SatText.Faces(body), warnings);
+    }
+
+    /// <summary>Square A and pentagon B side by side, with a sliver S between A's right side and B's bent left side
+    /// (P to M to Q), M lying <paramref name="width"/> right of the line PQ.</summary>
+    private static string Sliver(double width) => SatText.Planar(
+        [(0, 0, 0), (10, 0, 0), (10, 10, 0), (0, 10, 0), (10 + width, 5, 0), (20, 0, 0), (20, 10, 0)],
+        [[0, 1, 2, 3]], [[1, 4, 2]], [[1, 5, 6, 2, 4]]);
+
+    [Theory]
+    [InlineData(0.005, null, true)]
+    [InlineData(0.5, null, false)]
+    [InlineData(0.005, "DWG2STEP_HEAL_SLIVERS", false)]
+    public void A_sliver_no_wider_than_10_um_is_welded_so_its_neighbours_share_the_kept_side(double width, string? switchName, bool welded)
+    {
+        if (switchName != null)
+            Environment.SetEnvironmentVariable(switchName, "0");
+        try
+        {
+            var (faces, warnings) = Repair(Sliver(width), m => m.HealSliverFaces());
+
+            Assert.Equal(welded ? 2 : 3, faces.Count);
+            Assert.Equal(welded, warnings.Any(w => w.StartsWith("welded 1 sliver face(s)")));
+            if (welded)
+            {
+                var shared = faces[0].Loops.Cast<LoopImpl>().Single().Edges.Intersect(faces[1].Loops.Cast<LoopImpl>().Single().Edges);
+                Assert.Equal(2, shared.Count());
+                Assert.True(SatText.Closes((LoopImpl)faces[0].Loops[0]));
+            }
+        }
+        finally
+        {
+            if (switchName != null)
+                Environment.SetEnvironmentVariable(switchName, null);
+        }
+    }
+
+    [Fact]
+    public void A_loop_through_one_vertex_twice_is_unpinched_with_both_corners_clipped_to_10_um()
+    {
+        // Two triangles meeting at the origin, walked as one loop.
+        string sat = SatText.Planar([(0, 0, 0), (-10, 5, 0), (-10, -5, 0), (10, -5, 0), (10, 5, 0)], [[0, 1, 2, 0, 3, 4]]);
+
+        var (faces, warnings) = Repair(sat, m => m.UnpinchLoops());
+
+        LoopImpl loop = (LoopImpl)Assert.Single(Assert.Single(faces).Loops);
+        Assert.Equal(8, loop.Edges.Count);
+        Assert.True(SatText.Closes(loop));
+        Assert.DoesNotContain(loop.Edges, e => SatText.Near(e.Start.Point, (0, 0, 0)) || SatText.Near(e.End.Point, (0, 0, 0)));
+        IEdge[] bridges = loop.Edges.Where(e => Math.Abs(SatText.Length(e) - 0.01) < 1e-6).ToArray();
+        Assert.Equal(2, bridges.Length);
+        Assert.Contains("unpinched 1 self-touching loop(s)", Assert.Single(warnings));
+    }
+
+    /// <summary>A square face with two triangular holes meeting at the origin; the second hole's last corner is
+    /// (-6, <paramref name="y"/>), so its edge into the origin runs close along the first hole's edge to (-10,-5).</summary>
+    private static string TouchingHoles(double y) => SatText.Planar(
+        [(-20, -20, 0), (20, -20, 0), (20, 20, 0), (-20, 20, 0), (0, 0, 0), (-10, -5, 0), (-10, 5, 0), (10, 5, 0), (-6, y, 0)],
+        [[0, 1, 2, 3], [4, 5, 6], [4, 7, 8]]);
+
+    [Fact]
+    public void Two_holes_touching_at_a_vertex_are_joined_into_one()
+    {
+        var (faces, warnings) = Repair(TouchingHoles(-15), m => m.MergeTouchingLoops());
+
+        ILoop[] loops = Assert.Single(faces).Loops;
+        Assert.Equal(2, loops.Length);
+        Assert.True(SatText.Closes((LoopImpl)loops[1]));
+        Assert.Equal(8, ((LoopImpl)loops[1]).Edges.Count);
+        Assert.Contains("joined 1 touching loop pair(s)", Assert.Single(warnings));
+    }
+
+    [Fact]
+    public void Holes_whose_edges_run_closer_than_0_1_mm_are_a_seam_and_stay_as_they_were()
+    {
+        // The corner on the other side clips first, then this one is refused: the first clip is taken back.
+        var (faces, warnings) = Repair(TouchingHoles(-3.06), m => m.MergeTouchingLoops());
+
+        Assert.Equal([4, 3, 3], Assert.Single(faces).Loops.Select(l => ((LoopImpl)l).Edges.Count));
+        Assert.Empty(warnings);
+    }
+}
