@@ -155,7 +155,11 @@ namespace Dwg2Step.Repairs
                         // loop as false. A positive area keeps both as they are.
                         bool negative = area.Value < 0;
                         if (negative)
+                        {
                             face.Sense = face.Sense == Orientation.Forward ? Orientation.Reversed : Orientation.Forward;
+                            // The shell's stored side is what the writer reads, so it turns with the face.
+                            if (_ctx.ShellOf.TryGetValue(face, out var shell)) shell.FlipSide(face);
+                        }
                         orients.Add(!negative);
                     }
                     else

@@ -140,6 +140,8 @@ public sealed class SeamFrame
                 // the sweep between distinct endpoints is taken as the shorter way round
                 double sweep = Wrap(Math.Atan2(Dot((p1.Item1-ax.Origin.Item1, p1.Item2-ax.Origin.Item2, p1.Item3-ax.Origin.Item3), f._y)/b1,
                                                Dot((p1.Item1-ax.Origin.Item1, p1.Item2-ax.Origin.Item2, p1.Item3-ax.Origin.Item3), f._x)/a1) - t0);
+                // A half turn is either way round: its direction comes from the edge's parameter sense.
+                if (Math.Abs(Math.Abs(sweep) - Math.PI) < 1e-6) sweep = e.ParamReversed == (sense == Orientation.Forward) ? -Math.PI : Math.PI;
                 // Coincident endpoints mean a closed edge, whose shorter-way sweep would be zero,
                 // so a full turn is used instead.
                 if (Dist(p0, p1) < 1e-9)

@@ -98,8 +98,9 @@ public sealed class SeamsAndBands
             double midReferenceU = SeamFrame.Wrap(frame.U(seamEdge.Start.Point) + System.Math.PI);
             IVertex? mid1 = null, mid2 = null;
             bool ok = true;
-            foreach (var (from, to, which) in new[] { (pairA, pairB, 1), (pairB, pairA, 2) })
+            foreach (var which in new[] { 1, 2 })
             {
+                var (from, to) = which == 1 ? (pairA, pairB) : (pairB, pairA);
                 var chain = chainFor(loopArr, from, to);
                 var probe = new LoopImpl(chain.Select(t => t.edge).ToArray(), chain.Select(t => t.sense).ToArray());
                 IEdge? cut = frame.FindCrossing(probe, midReferenceU).Item1;

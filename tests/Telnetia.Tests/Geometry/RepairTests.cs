@@ -55,6 +55,73 @@ public sealed class RepairPipelineTests
         Assert.Equal(switchName == "DWG2STEP_SPLIT_RIMS" ? 1 : 2, ((LoopImpl)sphere.Loops[0]).Edges.Count);
         Assert.Equal(switchName == "DWG2STEP_SPHERE_ORIENT", sphere.BoundOrientations == null);
     }
+
+    [Fact]
+    public void A_sphere_cap_bounded_the_wrong_way_round_turns_over_in_its_shell_as_well()
+    {
+        // A cap of 57 degrees about +x closed by a disc; the cap's circle runs clockwise seen from outside.
+        string sat = SatText.Hemisphere
+            .Replace("0 0 0 0 0 1 1 0 0 forward_v", "5.44639 0 0 1 0 0 0 1 0 forward_v")
+            .Replace("$11 forward $5", "$11 reversed $5").Replace("$11 reversed $7", "$11 forward $7")
+            .Replace("0 0 0 0 0 1 10 0 0 1 I I", "5.44639 0 0 1 0 0 0 8.38671 0 1 I I").Replace("point $-1 -1 $-1 10 0 0", "point $-1 -1 $-1 5.44639 8.38671 0");
+        ISolid body = SatText.Build(sat).Body!;
+
+        RepairPipeline.Run(body, _ => { });
+
+        NodeImpl shell = SatText.Shells(body).Single();
+        FaceImpl cap = SatText.Faces(body).Single(f => f.Surface is SphericalSurface);
+        Assert.Equal((Orientation.Reversed, Orientation.Reversed), (cap.Sense, shell.SideOf(cap)));
+        Assert.Equal([false], cap.BoundOrientations!);
+    }
+
+    /// <summary>A cylinder band of radius 10 and height 10 whose one loop runs both rims (closed rational splines)
+    /// and the seam line up and down; <paramref name="topFirst"/> starts the loop on the top rim.</summary>
+    private static (NodeImpl Shell, ISolid Body) SeamedBand(bool topFirst)
+    {
+        static BSplineCurve Rim(double z)
+        {
+            double w = Math.Sqrt(0.5);
+            return new BSplineCurve(2, [(10, 0, z), (10, 10, z), (0, 10, z), (-10, 10, z), (-10, 0, z), (-10, -10, z), (0, -10, z), (10, -10, z), (10, 0, z)],
+                [0, 0.25, 0.5, 0.75, 1], [3, 2, 2, 2, 3], true, true, [1, w, 1, w, 1, w, 1, w, 1]);
+        }
+        VertexImpl low = new((10, 0, 0)), high = new((10, 0, 10));
+        EdgeImpl bottom = new(Rim(0), low, low), top = new(Rim(10), high, high), seam = new(new LineCurve((10, 0, 0), (0, 0, 1)), low, high);
+        var (f, r) = (Orientation.Forward, Orientation.Reversed);
+        LoopImpl loop = topFirst ? new([top, seam, bottom, seam], [r, r, f, f]) : new([bottom, seam, top, seam], [f, f, r, r]);
+        var axis = new AxisPlacement((0, 0, 0), (0, 0, 1), (1, 0, 0));
+        var shell = new NodeImpl(GeomKind.Shell, [new FaceImpl(new CylindricalSurface(axis, 10), axis, [loop])], [f]);
+        return (shell, new SolidImpl([shell], axis));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void A_seamed_band_with_a_long_spline_rim_is_split_into_two_faces_whichever_rim_its_loop_starts_on(bool topFirst)
+    {
+        var (shell, body) = SeamedBand(topFirst);
+
+        RepairPipeline.Run(body, _ => { });
+
+        Assert.Equal(2, shell.Children.Count);
+        Assert.All(shell.Children, c => Assert.True(SatText.Closes((LoopImpl)((FaceImpl)c.Node).Loops.Single())));
+    }
+
+    [Fact]
+    public void Band_splitting_is_left_out_when_its_switch_is_0()
+    {
+        var (shell, body) = SeamedBand(false);
+        Environment.SetEnvironmentVariable("DWG2STEP_SPLIT_BANDS", "0");
+        try
+        {
+            RepairPipeline.Run(body, _ => { });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DWG2STEP_SPLIT_BANDS", null);
+        }
+
+        Assert.Single(shell.Children);
+    }
 }
 
 /// <summary>The micro-topology repairs on planar sheets: sliver welding, unpinching and touching-loop joins.</summary>
