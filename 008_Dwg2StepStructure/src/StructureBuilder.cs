@@ -73,13 +73,14 @@ public static class StructureBuilder
     }
 
     /// <summary>
-    /// Whether every coedge of the shell is joined to a partner other than itself.
+    /// Whether every coedge of the shell is joined to a partner other than itself. A coedge on an
+    /// edge without a curve (a cone's apex point) is not built, so it is not counted.
     /// </summary>
     private static bool IsClosed(Sab.Shell shell) =>
         shell.Faces
             .SelectMany(f => f.Loops)
             .SelectMany(l => l.Coedges)
-            .All(c => c.Partner != null && !ReferenceEquals(c.Partner, c));
+            .All(c => c.Edge?.Curve == null || (c.Partner != null && !ReferenceEquals(c.Partner, c)));
 
     private static FaceImpl? BuildFace(Sab.Face face, State state)
     {

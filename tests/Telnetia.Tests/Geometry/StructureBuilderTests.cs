@@ -35,6 +35,43 @@ public sealed class StructureBuilderTests
     }
 
     [Fact]
+    public void A_cone_is_a_closed_shell_though_the_point_edge_at_its_apex_has_no_partner()
+    {
+        // A cone from an apex at the origin to a circle of radius 5 at z = 10, closed by a disc.
+        const string sat = """
+            700 0 1 0 
+            @4 test @12 ACIS 32.0 NT @24 Mon Dec 14 12:00:00 2026 
+            1 9.9999999999999995e-007 1e-010 
+            body $-1 -1 $-1 $1 $-1 $-1 #
+            lump $-1 -1 $-1 $-1 $2 $0 #
+            shell $-1 -1 $-1 $-1 $-1 $3 $-1 $1 #
+            face $-1 -1 $-1 $4 $5 $2 $-1 $6 forward single #
+            face $-1 -1 $-1 $-1 $8 $2 $-1 $9 forward single #
+            loop $-1 -1 $-1 $7 $10 $3 #
+            cone-surface $-1 -1 $-1 0 0 10 0 0 1 5 0 0 1 I I 0.44721359549995793 0.89442719099991586 5 forward I I I I #
+            loop $-1 -1 $-1 $-1 $11 $3 #
+            loop $-1 -1 $-1 $-1 $12 $4 #
+            plane-surface $-1 -1 $-1 0 0 10 0 0 1 1 0 0 forward_v I I I I #
+            coedge $-1 -1 $-1 $10 $10 $12 $13 reversed $5 $-1 #
+            coedge $-1 -1 $-1 $11 $11 $-1 $14 forward $7 $-1 #
+            coedge $-1 -1 $-1 $12 $12 $10 $13 forward $8 $-1 #
+            edge $-1 -1 $-1 $15 0 $15 6.2831853071795862 $10 $17 forward @7 unknown #
+            edge $-1 -1 $-1 $16 0 $16 0 $11 $-1 forward @7 unknown #
+            vertex $-1 -1 $-1 $13 $18 #
+            vertex $-1 -1 $-1 $14 $19 #
+            ellipse-curve $-1 -1 $-1 0 0 10 0 0 1 5 0 0 1 I I #
+            point $-1 -1 $-1 5 0 10 #
+            point $-1 -1 $-1 0 0 0 #
+            End-of-ACIS-data 
+            """;
+
+        StructureBuilder.Result result = SatText.Build(sat);
+
+        Assert.Equal((2, 1), (result.FacesBuilt, result.EdgesSkipped));
+        Assert.True(Assert.Single(SatText.Shells(result.Body!)).Closed);
+    }
+
+    [Fact]
     public void An_arc_wider_than_half_a_turn_is_built_as_two_halves_meeting_at_its_middle()
     {
         // A quarter-cut disc: a 270 degree arc from (10,0,0) to (0,-10,0) and two lines through the centre.
