@@ -1,0 +1,9 @@
+using Avalonia.Controls;
+
+namespace Telnetia.App.Views;
+
+/// <summary>The licence key, activated or removed; its DataContext is a LicenseViewModel.</summary>
+public partial class LicenseWindow : Window
+{
+    public LicenseWindow() => InitializeComponent();
+}
