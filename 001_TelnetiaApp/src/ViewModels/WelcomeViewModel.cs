@@ -30,7 +30,7 @@ public sealed partial class WelcomeViewModel(AppSession session, IShell shell, A
     public string AccessSummary => !Access.IsLicensed
         ? "The stored licence was refused by the licensing service. Nothing is converted until a valid licence is activated."
         : string.Join(" ",
-            Access.AdvertisedInputBytes is null ? "Drawings of any size" : $"Drawings up to {Access.AdvertisedInputText}",
+            Access.AdvertisedInputBytes is null ? "Drawings of any size," : $"Drawings up to {Access.AdvertisedInputText},",
             Access.MultipleFiles ? "several at a time," : "one at a time,",
             Access.Cli ? "in the window and on the command line." : "in the window.",
             Access.TrialConversions is { } n ? $"The trial includes {n} conversions." : "");

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Interactivity;
 
 namespace Telnetia.App.Views;
 
@@ -6,4 +7,6 @@ namespace Telnetia.App.Views;
 public partial class LicenseWindow : Window
 {
     public LicenseWindow() => InitializeComponent();
+
+    void Close(object? sender, RoutedEventArgs e) => Close();
 }
