@@ -23,8 +23,11 @@ public sealed partial class LicenseViewModel(AppSession session) : ObservableObj
         string key = Key.Trim();
         if (key.Length == 0) return;
         var check = await session.Licenses.ActivateAsync(key, Environment.MachineName);
-        if (check.Ok && Enum.TryParse<Tier>(check.VariantName, true, out var tier) && tier != Tier.Unlicensed)
+        if (check.Ok)
         {
+            // As at start (TierDecision): the tier the variant names, else Free.
+            Tier tier = Enum.TryParse(check.VariantName, ignoreCase: true, out Tier named)
+                        && named is Tier.Trial or Tier.Pro or Tier.Advanced ? named : Tier.Free;
             session.Settings.LicenseKey = key;
             session.Settings.InstanceId = check.InstanceId;
             session.Settings.ConfirmedTier = session.Tier = tier;
@@ -55,7 +58,6 @@ public sealed partial class LicenseViewModel(AppSession session) : ObservableObj
 
     static string Answer(LicenseCheck check) => check switch
     {
-        { Ok: true } => $"The service named an unknown licence: {check.VariantName}.",
         { Offline: true } => $"The licensing service was not reached: {check.Error}",
         _ => $"Refused: {check.Error}",
     };
