@@ -19,7 +19,12 @@ public sealed partial class MainWindowViewModel(AppSession session, IShell shell
 
     public ObservableCollection<FileItemViewModel> Files { get; } = [];
 
-    public string TierText => $"{session.Tier.ToString().ToUpperInvariant()} · INPUT UP TO {session.Entitlements.AdvertisedInputText.ToUpperInvariant()}";
+    public string TierText => session.Tier.ToString().ToUpperInvariant() + session.Entitlements switch
+    {
+        { IsLicensed: false } => " · NOTHING IS CONVERTED",
+        { AdvertisedInputBytes: null } => " · ANY SIZE",
+        var access => $" · UP TO {access.AdvertisedInputText.ToUpperInvariant()}",
+    };
 
     /// <summary>Why the last action did nothing, or how it ended.</summary>
     [ObservableProperty] private string _notice = "";
