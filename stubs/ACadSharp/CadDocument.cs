@@ -51,7 +51,6 @@ public readonly struct Color
     private readonly short _index;
     private readonly int _rgb;
 
-    public static readonly Color ByBlock = new(0);
     public static readonly Color ByLayer = new(256);
 
     /// <summary>An ACI colour: 0 ByBlock, 256 ByLayer, else the palette's entry.</summary>

@@ -4,9 +4,6 @@ namespace ACadSharp.Classes;
 /// <summary>An entry of the CLASSES section.</summary>
 public sealed class DxfClass
 {
-    /// <summary>DXF group 1, the entity name.</summary>
-    public string DxfName { get; set; } = "";
-
     /// <summary>DXF group 2, e.g. <c>AcDbPlaneSurface</c>.</summary>
     public string CppClassName { get; set; } = "";
 }

@@ -86,10 +86,10 @@ public sealed class DwgReader
             switch (section)
             {
                 case "CLASSES" when r.Type == "CLASS":
-                    _classes[r.Text(1) ?? ""] = new DxfClass { DxfName = r.Text(1) ?? "", CppClassName = r.Text(2) ?? "" };
+                    _classes[r.Text(1) ?? ""] = new DxfClass { CppClassName = r.Text(2) ?? "" };
                     break;
                 case "TABLES" when r.Type == "LAYER":
-                    _layers[r.Text(2) ?? ""] = new Layer(r.Text(2) ?? "") { Color = ReadColor(r, 7) };
+                    _layers[r.Text(2) ?? ""] = new Layer { Color = ReadColor(r, 7) };
                     break;
                 case "TABLES" when r.Type == "BLOCK_RECORD":
                     _doc.Block(r.Text(2) ?? "");

@@ -17,9 +17,7 @@ public sealed class BlockRecord(string name)
 }
 
 /// <summary>A layer, with its colour.</summary>
-public sealed class Layer(string name)
+public sealed class Layer
 {
-    public string Name { get; } = name;
-
     public Color Color { get; set; } = new(7);
 }
