@@ -250,7 +250,7 @@ internal sealed class EntityParser
         {
             List<SabToken> tokens = new SatTextTokenizer("transform " + c.ReadString() + " #").ReadRecordTokens(out _)
                 ?? throw c.Error("Empty transform text");
-            f = new FieldCursor(tokens, 1, _profile);
+            f = new FieldCursor(new SabRecord(c.Record!.Index, tokens), _profile);
         }
         return new TransformEntity
         {
