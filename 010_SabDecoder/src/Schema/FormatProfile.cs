@@ -22,6 +22,7 @@ public sealed class FormatProfile
     /// <summary>ASM files write an integer after a coedge's loop and after a vertex's edge.</summary>
     public bool CoedgeAndVertexHaveInt => Version >= AsmVersion;
 
+    // The geometry subtype layouts that GeometryParser reads: ASM writes the longer forms.
     public bool SubtypesHaveVersion => Version >= AsmVersion;
     public bool SweepWrittenAsVector => Version >= AsmVersion;
     public bool OffsetSurfaceExtraFlags => Version >= AsmVersion;
