@@ -73,6 +73,23 @@ public sealed class CliTests : IDisposable
         Assert.False(File.Exists(Path.Combine(_dir, "box.stp")));
     }
 
+    [Theory]
+    [InlineData("empty.dwg", "nothing to convert")]
+    [InlineData("missing.dwg", "no such file")]
+    [InlineData("box.dxf", "not a drawing")]
+    public async Task Convert_fails_without_writing(string name, string expected)
+    {
+        var path = Path.Combine(_dir, name);
+        if (name == "empty.dwg") new TestDrawing().Write(path);
+        if (name == "box.dxf") Drawing(name);
+
+        var (code, _, error) = await Run(Session(Tier.Pro), "convert", path);
+
+        Assert.Equal(1, code);
+        Assert.Contains(expected, error);
+        Assert.Empty(Directory.GetFiles(_dir, "*.stp"));
+    }
+
     [Fact]
     public async Task Unlicensed_tier_has_no_command_line()
     {
