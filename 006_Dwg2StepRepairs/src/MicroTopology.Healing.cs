@@ -30,16 +30,13 @@ public sealed partial class MicroTopology
             if (!_ctx.ShellOf.TryGetValue(face, out NodeImpl shell) || face.Loops.Any(l => l is not LoopImpl))
                 continue;
             LoopImpl[] loops = face.Loops.Cast<LoopImpl>().ToArray();
-            // Next to a loop under 1 mm across the weld could close that neighbour up, so the sliver stays.
-            if (loops.Any(HasMicroNeighbour))
-                continue;
             bool done = false;
             if (loops.Length == 2)
             {
                 LoopImpl a = loops[0], b = loops[1];
                 bool ring = SameCircleRing(a, b) != null
                     || (a.Edges.Count == 1 && b.Edges.Count == 1 && SameConic(a.Edges[0].Curve, b.Edges[0].Curve));
-                done = ring && (WeldSides(a, b) || WeldSides(b, a));
+                done = ring && !loops.Any(HasMicroNeighbour) && (WeldSides(a, b) || WeldSides(b, a));
             }
             else if (loops.Length == 1)
             {
@@ -94,6 +91,9 @@ public sealed partial class MicroTopology
         }
         List<(double X, double Y, double Z)> sideA = Points(i, j), sideB = Points(j, i);
         if (Math.Max(Deviation(sideA, sideB), Deviation(sideB, sideA)) > RepairContext.SliverWidth)
+            return false;
+        // Next to a loop under 1 mm across the weld could close that neighbour up, so the sliver stays.
+        if (HasMicroNeighbour(loop))
             return false;
         IVertex p = From(loop, i), q = From(loop, j);
         foreach ((IVertex first, IVertex last) in new[] { (p, q), (q, p) })
