@@ -36,7 +36,7 @@ public sealed partial class MicroTopology
                 LoopImpl a = loops[0], b = loops[1];
                 bool ring = SameCircleRing(a, b) != null
                     || (a.Edges.Count == 1 && b.Edges.Count == 1 && SameConic(a.Edges[0].Curve, b.Edges[0].Curve));
-                done = ring && !loops.Any(HasMicroNeighbour) && (WeldSides(a, b) || WeldSides(b, a));
+                done = ring && (WeldSides(a, b) || WeldSides(b, a));
             }
             else if (loops.Length == 1)
             {

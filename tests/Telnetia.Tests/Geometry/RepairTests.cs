@@ -171,6 +171,26 @@ public sealed class MicroTopologyTests
     }
 
     [Fact]
+    public void A_ring_between_two_circles_5_um_apart_is_welded_so_the_disc_inside_takes_the_outer_circle()
+    {
+        var axis = new AxisPlacement((0, 0, 0), (0, 0, 1), (1, 0, 0));
+        VertexImpl onOuter = new((10, 0, 0)), onInner = new((9.995, 0, 0));
+        EdgeImpl outer = new(new CircleCurve(axis, 10), onOuter, onOuter), inner = new(new CircleCurve(axis, 9.995), onInner, onInner);
+        var (f, r) = (Orientation.Forward, Orientation.Reversed);
+        FaceImpl Face(params LoopImpl[] loops) => new(new PlaneSurface(axis), axis, loops);
+        FaceImpl disc = Face(new LoopImpl([inner], [f])), ring = Face(new LoopImpl([outer], [f]), new LoopImpl([inner], [r])), rest = Face(new LoopImpl([outer], [r]));
+        var shell = new NodeImpl(GeomKind.Shell, [disc, ring, rest], [f, f, f]);
+        var warnings = new List<string>();
+
+        new MicroTopology(new RepairContext(new SolidImpl([shell], axis), warnings.Add)).HealSliverFaces();
+
+        Assert.Equal([disc, rest], shell.Children.Select(c => c.Node));
+        LoopImpl discLoop = (LoopImpl)disc.Loops.Single();
+        Assert.Equal((outer, f), (discLoop.Edges.Single(), discLoop.Senses.Single()));
+        Assert.Single(warnings);
+    }
+
+    [Fact]
     public void A_loop_through_one_vertex_twice_is_unpinched_with_both_corners_clipped_to_10_um()
     {
         // Two triangles meeting at the origin, walked as one loop.
