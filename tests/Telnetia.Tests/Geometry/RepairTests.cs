@@ -170,6 +170,29 @@ public sealed class MicroTopologyTests
         }
     }
 
+    [Theory]
+    [InlineData(null, 5)]
+    [InlineData("DWG2STEP_HEAL_MICROEDGES", 4)]
+    public void Sliver_healing_drops_micro_stub_edges_only_when_switched_on(string? switchName, int edges)
+    {
+        // A square whose left side stops 5 um short of the corner, closed by a stub.
+        string sat = SatText.Planar([(0, 0, 0), (10, 0, 0), (10, 10, 0), (0, 10, 0), (0, 0.005, 0)], [[0, 1, 2, 3, 4]]);
+        if (switchName != null)
+            Environment.SetEnvironmentVariable(switchName, "1");
+        try
+        {
+            var (faces, warnings) = Repair(sat, m => m.HealSliverFaces());
+
+            Assert.Equal(edges, ((LoopImpl)Assert.Single(faces).Loops.Single()).Edges.Count);
+            Assert.Equal(switchName != null, warnings.Contains("dropped 1 micro stub edge(s) shorter than 10 um"));
+        }
+        finally
+        {
+            if (switchName != null)
+                Environment.SetEnvironmentVariable(switchName, null);
+        }
+    }
+
     [Fact]
     public void A_ring_between_two_circles_5_um_apart_is_welded_so_the_disc_inside_takes_the_outer_circle()
     {
