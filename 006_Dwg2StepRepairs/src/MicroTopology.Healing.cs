@@ -73,7 +73,7 @@ public sealed partial class MicroTopology
         var traces = new List<(double X, double Y, double Z)>[n];
         for (int k = 0; k < n; k++)
         {
-            // Trace takes an arc the shorter way round, which for a near semicircle may be the other half.
+            // Trace takes an open arc the shorter way round, so an arc of about half a turn is not measured.
             if (IsNearSemicircle(loop.Edges[k]) || (traces[k] = SeamFrame.Trace(loop.Edges[k], loop.Senses[k])) == null)
                 return false;
         }
