@@ -72,59 +72,9 @@ internal sealed class TestDrawing
     private static string Encode(string line)
         => string.Concat(line.Select(c => c == ' ' ? " " : (char)(159 - c) == '^' ? "^ " : ((char)(159 - c)).ToString()));
 
-    /// <summary>SAT text (version 700) of an axis-aligned box from the origin to (s, s, s): 6 planar faces,
-    /// 12 straight edges, 8 vertices.</summary>
-    public static string BoxSat(double s)
-    {
-        const int Faces = 3, Loops = 9, Surfaces = 15, Coedges = 21, Edges = 45, Vertices = 57, Curves = 65, Points = 77;
-        var inv = CultureInfo.InvariantCulture;
-        string P(double[] v) => string.Join(' ', v.Select(d => d.ToString("R", inv)));
-        double[] Corner(int v) => [(v & 1) * s, (v >> 1 & 1) * s, (v >> 2 & 1) * s];
-
-        var faces = new List<string>(); var loops = new List<string>(); var surfaces = new List<string>();
-        var coedges = new List<string>(); var edgeOf = new Dictionary<(int, int), int>();
-        var edgeEnds = new List<(int Start, int End, int Coedge)>();
-        var partner = new Dictionary<int, int>();
-        var cornerLists = new List<int[]>();
-        for (int f = 0; f < 6; f++)
-        {
-            int a = f / 2, side = f % 2, ua = (a + 1) % 3, wa = (a + 2) % 3;
-            int V(int cu, int cw) => side << a | cu << ua | cw << wa;
-            int[] corners = [V(0, 0), V(1, 0), V(1, 1), V(0, 1)];
-            if (side == 0) Array.Reverse(corners);
-            cornerLists.Add(corners);
-            for (int k = 0; k < 4; k++)
-            {
-                int from = corners[k], to = corners[(k + 1) % 4], c = Coedges + 4 * f + k;
-                var key = (Math.Min(from, to), Math.Max(from, to));
-                if (edgeOf.TryGetValue(key, out int e)) { partner[c] = edgeEnds[e].Coedge; partner[edgeEnds[e].Coedge] = c; }
-                else { edgeOf[key] = edgeEnds.Count; edgeEnds.Add((from, to, c)); }
-            }
-        }
-        for (int f = 0; f < 6; f++)
-        {
-            int a = f / 2, side = f % 2;
-            double[] normal = [0, 0, 0], udir = [0, 0, 0];
-            normal[a] = side == 0 ? -1 : 1;
-            udir[(a + 1) % 3] = 1;
-            faces.Add($"face $-1 -1 $-1 ${(f < 5 ? Faces + f + 1 : -1)} ${Loops + f} $2 $-1 ${Surfaces + f} forward single #");
-            loops.Add($"loop $-1 -1 $-1 $-1 ${Coedges + 4 * f} ${Faces + f} #");
-            surfaces.Add($"plane-surface $-1 -1 $-1 {P(Corner(cornerLists[f][0]))} {P(normal)} {P(udir)} forward_v I I I I #");
-            for (int k = 0; k < 4; k++)
-            {
-                int c = Coedges + 4 * f + k, from = cornerLists[f][k], to = cornerLists[f][(k + 1) % 4];
-                int e = edgeOf[(Math.Min(from, to), Math.Max(from, to))];
-                string sense = edgeEnds[e].Start == from ? "forward" : "reversed";
-                coedges.Add($"coedge $-1 -1 $-1 ${Coedges + 4 * f + (k + 1) % 4} ${Coedges + 4 * f + (k + 3) % 4} ${partner[c]} ${Edges + e} {sense} ${Loops + f} $-1 #");
-            }
-        }
-        var edges = edgeEnds.Select((x, e) => $"edge $-1 -1 $-1 ${Vertices + x.Start} 0 ${Vertices + x.End} {s.ToString("R", inv)} ${x.Coedge} ${Curves + e} forward @7 unknown #");
-        var vertices = Enumerable.Range(0, 8).Select(v => $"vertex $-1 -1 $-1 ${Edges + edgeEnds.FindIndex(x => x.Start == v || x.End == v)} ${Points + v} #");
-        var curves = edgeEnds.Select(x => $"straight-curve $-1 -1 $-1 {P(Corner(x.Start))} {P(Corner(x.End).Zip(Corner(x.Start), (p, q) => (p - q) / s).ToArray())} I I #");
-        var points = Enumerable.Range(0, 8).Select(v => $"point $-1 -1 $-1 {P(Corner(v))} #");
-        return string.Join('\n', [
-            "700 0 1 0 ", "@8 Telnetia @12 ACIS 32.0 NT @24 Mon Dec 14 12:00:00 2026 ", "1 9.9999999999999995e-007 1e-010 ",
-            "body $-1 -1 $-1 $1 $-1 $-1 #", "lump $-1 -1 $-1 $-1 $2 $0 #", "shell $-1 -1 $-1 $-1 $-1 $3 $-1 $1 #",
-            .. faces, .. loops, .. surfaces, .. coedges, .. edges, .. vertices, .. curves, .. points, "End-of-ACIS-data "]) + "\n";
-    }
+    /// <summary>SAT text of an axis-aligned box from the origin to (s, s, s): 6 planar faces, 12 straight edges,
+    /// 8 vertices (corner v at bit 0 = x, bit 1 = y, bit 2 = z).</summary>
+    public static string BoxSat(double s) => Geometry.SatText.Planar(
+        Enumerable.Range(0, 8).Select(v => ((v & 1) * s, (v >> 1 & 1) * s, (v >> 2 & 1) * s)).ToArray(),
+        [[0, 2, 3, 1]], [[4, 5, 7, 6]], [[0, 1, 5, 4]], [[2, 6, 7, 3]], [[0, 4, 6, 2]], [[1, 3, 7, 5]]);
 }
