@@ -25,9 +25,7 @@ public sealed partial class LicenseViewModel(AppSession session) : ObservableObj
         var check = await session.Licenses.ActivateAsync(key, Environment.MachineName);
         if (check.Ok)
         {
-            // As at start (TierDecision): the tier the variant names, else Free.
-            Tier tier = Enum.TryParse(check.VariantName, ignoreCase: true, out Tier named)
-                        && named is Tier.Trial or Tier.Pro or Tier.Advanced ? named : Tier.Free;
+            Tier tier = TierDecision.TierOf(check);
             session.Settings.LicenseKey = key;
             session.Settings.InstanceId = check.InstanceId;
             session.Settings.ConfirmedTier = session.Tier = tier;

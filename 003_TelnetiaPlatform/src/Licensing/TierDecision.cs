@@ -18,8 +18,7 @@ public static class TierDecision
         LicenseCheck check = await client.ValidateAsync(settings.LicenseKey, settings.InstanceId ?? "", ct);
         if (check.Ok)
         {
-            Tier tier = Enum.TryParse(check.VariantName, ignoreCase: true, out Tier named)
-                        && named is Tier.Trial or Tier.Pro or Tier.Advanced ? named : Tier.Free;
+            Tier tier = TierOf(check);
             settings.ConfirmedTier = tier;
             return tier;
         }
@@ -29,4 +28,9 @@ public static class TierDecision
         settings.ConfirmedTier = Tier.Unlicensed;
         return Tier.Unlicensed;
     }
+
+    /// <summary>The tier a valid licence's variant names; Free for a variant that names none.</summary>
+    public static Tier TierOf(LicenseCheck check) =>
+        Enum.TryParse(check.VariantName, ignoreCase: true, out Tier named)
+        && named is Tier.Trial or Tier.Pro or Tier.Advanced ? named : Tier.Free;
 }
