@@ -41,28 +41,19 @@ public sealed class ComplianceReporter
     }
 
     /// <summary>Record one unit of work done in organisation mode.</summary>
-    public Task RecordConversionAsync(Tier tier, TermsAcceptance terms, CancellationToken ct = default)
-    {
-        Journal.RecordConversion(_clock());
-        return AfterChangeAsync(tier, terms, ct);
-    }
+    public Task RecordConversionAsync(Tier tier, TermsAcceptance terms, CancellationToken ct = default) =>
+        AfterChangeAsync(() => Journal.RecordConversion(_clock()), tier, terms, ct);
 
     /// <summary>Record that the Free cap stopped an attempt.</summary>
-    public Task RecordCapHitAsync(Tier tier, TermsAcceptance terms, CancellationToken ct = default)
-    {
-        Journal.RecordCapHit(_clock());
-        return AfterChangeAsync(tier, terms, ct);
-    }
+    public Task RecordCapHitAsync(Tier tier, TermsAcceptance terms, CancellationToken ct = default) =>
+        AfterChangeAsync(() => Journal.RecordCapHit(_clock()), tier, terms, ct);
 
     /// <summary>
     /// Record one attempt to run the tool over more than one file at a
     /// time. Counted on attempt, not on success.
     /// </summary>
-    public Task RecordBatchAttemptAsync(Tier tier, TermsAcceptance terms, CancellationToken ct = default)
-    {
-        Journal.RecordMultiFileAttempt();
-        return AfterChangeAsync(tier, terms, ct);
-    }
+    public Task RecordBatchAttemptAsync(Tier tier, TermsAcceptance terms, CancellationToken ct = default) =>
+        AfterChangeAsync(Journal.RecordMultiFileAttempt, tier, terms, ct);
 
     /// <summary>Evaluates the compliance check locally, without sending anything.</summary>
     public ComplianceVerdict Current() =>
@@ -82,13 +73,15 @@ public sealed class ComplianceReporter
         return Build(kind, tier, machine, verdict, terms);
     }
 
-    private async Task AfterChangeAsync(Tier tier, TermsAcceptance terms, CancellationToken ct)
+    private async Task AfterChangeAsync(Action record, Tier tier, TermsAcceptance terms, CancellationToken ct)
     {
-        // Serialises every save-and-send sequence, so two quick recordings cannot both pass the
-        // interval check and send the same report twice.
+        // Serialises every record-save-and-send sequence, so two quick recordings cannot both pass
+        // the interval check and send the same report twice, nor change the journal while it is
+        // saved or read.
         await _gate.WaitAsync(ct);
         try
         {
+            record();
             // Persist first, send second: the journal is the record of
             // what was counted, so it goes down before anything leaves.
             Journal.Save(_journalPath);
