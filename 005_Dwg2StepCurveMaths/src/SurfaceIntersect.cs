@@ -204,10 +204,10 @@ public static class SurfaceIntersect
         (double, double, double) localX = Norm(Sub(a, Scale(n, det)));
         double denom = Math.Sqrt(1.0 - det * det);
         if (denom < 1e-9) return null;
-        // The semi-major axis is radius/sin(angle between the axis and the plane). Example: radius
-        // 1 at 60 degrees to the normal gives 1/0.866, about 1.155. The minor axis stays equal to
-        // the radius.
-        double a2 = cyl.Radius / denom;
+        // The semi-major axis is radius/cos(angle between the axis and the plane normal). Example:
+        // radius 1 at 60 degrees to the normal gives 1/0.5 = 2. The minor axis stays equal to the
+        // radius.
+        double a2 = cyl.Radius / d;
         double b2 = cyl.Radius;
         return new EllipseCurve(new AxisPlacement(ellipseCenter, n, localX), a2, b2);
     }
