@@ -522,9 +522,15 @@ public sealed partial class MicroTopology
                     _ctx.Loops.Add(lb);
                     face.Loops = face.Loops.Select(l => l == loop ? la : l).Append(lb).ToArray();
                     if (ClipAndJoin(face, la, pinch, lb, other, true))
+                    {
+                        _ctx.Loops.Remove(loop);
                         return true;
-                    // A failed clip puts the original loop back in the face's loop list.
+                    }
+                    // A failed clip puts the original loop back in the face's loop list, and takes
+                    // the trial loops out of the context's.
                     face.Loops = face.Loops.Where(l => l != lb).Select(l => l == la ? loop : l).ToArray();
+                    _ctx.Loops.Remove(la);
+                    _ctx.Loops.Remove(lb);
                 }
             }
         }
@@ -759,7 +765,7 @@ public sealed partial class MicroTopology
     /// <summary>Remove faces whose every edge lies within 10 um of their first vertex.</summary>
     public void DropMicroFaces()
     {
-        foreach (FaceImpl face in _ctx.Faces)
+        foreach (FaceImpl face in _ctx.Faces.ToArray())
         {
             if (face.Loops.Length == 0)
                 continue;
@@ -790,6 +796,10 @@ public sealed partial class MicroTopology
             if (micro && anchor.HasValue && _ctx.ShellOf.TryGetValue(face, out NodeImpl shell))
             {
                 shell.Remove(face);
+                _ctx.Faces.Remove(face);
+                _ctx.ShellOf.Remove(face);
+                foreach (LoopImpl l in face.Loops)
+                    _ctx.Loops.Remove(l);
                 _ctx.Warn($"removed micro face at ({anchor.Value.X:F2},{anchor.Value.Y:F2},{anchor.Value.Z:F2})");
             }
         }
@@ -870,13 +880,15 @@ public sealed partial class MicroTopology
             {
                 if (!EdgeParams(e, out Func<double, (double X, double Y, double Z)> eval, out double t0, out double t1))
                     return false;
-                // Wrap gives the point's parameter relative to the edge start, so the in-range
-                // test below works for either sweep direction.
+                // Wrap gives the point's parameter relative to the edge start; it is then taken the
+                // way the edge runs, so the in-range test below works for either sweep direction.
                 double t = t0 + SeamFrame.Wrap(ConicParam(e.Curve, p) - t0);
                 if (SeamFrame.Dist(eval(t), p) >= tol)
                     return false;
                 double sweep = t1 - t0;
                 double along = t - t0;
+                if (along * sweep < 0)
+                    along += Math.Sign(sweep) * 2 * Math.PI;
                 if (sweep > 0)
                     return along > 0 && along < sweep;
                 // A negative sweep means the edge runs with decreasing parameter, so the interval
@@ -1214,6 +1226,10 @@ public sealed partial class MicroTopology
                              center.Z + major * Math.Cos(t) * majorDir.Z + minor * Math.Sin(t) * minorDir.Z);
                 t0 = ConicParam(e.Curve, e.Start.Point);
                 double sweep = SeamFrame.Wrap(ConicParam(e.Curve, e.End.Point) - t0);
+                // The edge runs the way its parameter sense says, so an arc of over half a turn
+                // keeps its long way round.
+                if (e.ParamReversed ? sweep > 0 : sweep < 0)
+                    sweep += e.ParamReversed ? -2 * Math.PI : 2 * Math.PI;
                 // A half turn is ambiguous after wrapping: take its direction from the edge's parameter sense.
                 if (Math.Abs(Math.Abs(sweep) - Math.PI) < 1e-6)
                     sweep = e.ParamReversed ? -Math.PI : +Math.PI;

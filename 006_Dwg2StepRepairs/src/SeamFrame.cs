@@ -188,8 +188,8 @@ public sealed class SeamFrame
         var p = Nurbs.Evaluate(bs, tmin);
         var q = Nurbs.Evaluate(bs, tmax);
         // either pairing of the domain ends with the edge's vertices counts as the edge's
-        // own range.
-        if (Dist(p, e.Start.Point) < 1e-4 && Dist(q, e.End.Point) < 1e-4) return true;
+        // own range; where the vertices coincide, ParamReversed picks the pairing.
+        if (Dist(p, e.Start.Point) < 1e-4 && Dist(q, e.End.Point) < 1e-4 && !(e.ParamReversed && Dist(e.Start.Point, e.End.Point) < 1e-9)) return true;
         if (Dist(p, e.End.Point) < 1e-4 && Dist(q, e.Start.Point) < 1e-4) { ta = tmax; tb = tmin; return true; }
         double ka = Project(e.Start.Point, bs, tmin, tmax), kb = Project(e.End.Point, bs, tmin, tmax);
         // A vertex 0.01 or more from the curve has no parameter, and the range is refused.

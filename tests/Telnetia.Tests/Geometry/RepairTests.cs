@@ -74,16 +74,31 @@ public sealed class RepairPipelineTests
         Assert.Equal([false], cap.BoundOrientations!);
     }
 
+    /// <summary>A closed rational spline circle of radius 10 about the z axis at height z, running counter-clockwise from (10, 0, z).</summary>
+    private static BSplineCurve Rim(double z)
+    {
+        double w = Math.Sqrt(0.5);
+        return new BSplineCurve(2, [(10, 0, z), (10, 10, z), (0, 10, z), (-10, 10, z), (-10, 0, z), (-10, -10, z), (0, -10, z), (10, -10, z), (10, 0, z)],
+            [0, 0.25, 0.5, 0.75, 1], [3, 2, 2, 2, 3], true, true, [1, w, 1, w, 1, w, 1, w, 1]);
+    }
+
+    [Theory]
+    [InlineData(false, 1)]
+    [InlineData(true, -1)]
+    public void A_closed_spline_edge_is_traced_the_way_its_parameter_sense_says(bool paramReversed, int ySign)
+    {
+        VertexImpl v = new((10, 0, 0));
+        var edge = new EdgeImpl(Rim(0), v, v) { ParamReversed = paramReversed };
+
+        List<(double X, double Y, double Z)> trace = SeamFrame.Trace(edge, Orientation.Forward)!;
+
+        Assert.Equal(ySign, Math.Sign(trace[3].Y));
+    }
+
     /// <summary>A cylinder band of radius 10 and height 10 whose one loop runs both rims (closed rational splines)
     /// and the seam line up and down; <paramref name="topFirst"/> starts the loop on the top rim.</summary>
     private static (NodeImpl Shell, ISolid Body) SeamedBand(bool topFirst)
     {
-        static BSplineCurve Rim(double z)
-        {
-            double w = Math.Sqrt(0.5);
-            return new BSplineCurve(2, [(10, 0, z), (10, 10, z), (0, 10, z), (-10, 10, z), (-10, 0, z), (-10, -10, z), (0, -10, z), (10, -10, z), (10, 0, z)],
-                [0, 0.25, 0.5, 0.75, 1], [3, 2, 2, 2, 3], true, true, [1, w, 1, w, 1, w, 1, w, 1]);
-        }
         VertexImpl low = new((10, 0, 0)), high = new((10, 0, 10));
         EdgeImpl bottom = new(Rim(0), low, low), top = new(Rim(10), high, high), seam = new(new LineCurve((10, 0, 0), (0, 0, 1)), low, high);
         var (f, r) = (Orientation.Forward, Orientation.Reversed);
@@ -128,11 +143,13 @@ public sealed class RepairPipelineTests
 [Collection(nameof(RepairSwitches))]
 public sealed class MicroTopologyTests
 {
-    private static (List<FaceImpl> Faces, List<string> Warnings) Repair(string sat, Action<MicroTopology> step)
+    private RepairContext? _ctx;
+
+    private (List<FaceImpl> Faces, List<string> Warnings) Repair(string sat, Action<MicroTopology> step)
     {
         ISolid body = SatText.Build(sat).Body!;
         var warnings = new List<string>();
-        step(new MicroTopology(new RepairContext(body, warnings.Add)));
+        step(new MicroTopology(_ctx = new RepairContext(body, warnings.Add)));
         return (SatText.Faces(body), warnings);
     }
 
@@ -228,6 +245,21 @@ public sealed class MicroTopologyTests
         IEdge[] bridges = loop.Edges.Where(e => Math.Abs(SatText.Length(e) - 0.01) < 1e-6).ToArray();
         Assert.Equal(2, bridges.Length);
         Assert.Contains("unpinched 1 self-touching loop(s)", Assert.Single(warnings));
+        Assert.Equal([loop], _ctx!.Loops);
+    }
+
+    [Fact]
+    public void A_pinch_that_cannot_be_clipped_leaves_the_loop_and_the_loop_list_as_they_were()
+    {
+        // The second triangle closes at (0.003, 0), 3 um from the first one's corner at the origin.
+        string sat = SatText.Planar([(0, 0, 0), (-10, 5, 0), (-10, -5, 0), (10, -5, 0), (10, 5, 0), (0.003, 0, 0)], [[0, 1, 2, 5, 3, 4]]);
+
+        var (faces, warnings) = Repair(sat, m => m.UnpinchLoops());
+
+        LoopImpl loop = (LoopImpl)Assert.Single(Assert.Single(faces).Loops);
+        Assert.Equal(6, loop.Edges.Count);
+        Assert.Equal([loop], _ctx!.Loops);
+        Assert.Empty(warnings);
     }
 
     /// <summary>A square face with two triangular holes meeting at the origin; the second hole's last corner is
@@ -245,6 +277,31 @@ public sealed class MicroTopologyTests
         Assert.Equal(2, loops.Length);
         Assert.True(SatText.Closes((LoopImpl)loops[1]));
         Assert.Equal(8, ((LoopImpl)loops[1]).Edges.Count);
+        Assert.Contains("joined 1 touching loop pair(s)", Assert.Single(warnings));
+    }
+
+    [Fact]
+    public void A_hole_touching_a_three_quarter_arc_past_its_half_turn_is_joined_to_it()
+    {
+        // Hole A: an arc of radius 5 counter-clockwise from (5, 0) round to (0, -5), closed by a chord; hole B: a
+        // triangle whose corner touches the arc at 225 degrees.
+        var axis = new AxisPlacement((0, 0, 0), (0, 0, 1), (1, 0, 0));
+        double r = 5 * Math.Sqrt(0.5);
+        VertexImpl[] v = [new((-20, -20, 0)), new((20, -20, 0)), new((20, 20, 0)), new((-20, 20, 0)), new((5, 0, 0)), new((0, -5, 0)), new((-r, -r, 0)), new((-6, -10, 0)), new((-10, -6, 0))];
+        EdgeImpl Line(int a, int b) => new(new LineCurve(v[a].Point, (v[b].Point.X - v[a].Point.X, v[b].Point.Y - v[a].Point.Y, 0)), v[a], v[b]);
+        var (f, rv) = (Orientation.Forward, Orientation.Reversed);
+        LoopImpl outer = new([Line(0, 1), Line(1, 2), Line(2, 3), Line(3, 0)], [f, f, f, f]);
+        LoopImpl holeA = new([new EdgeImpl(new CircleCurve(axis, 5), v[4], v[5]), Line(4, 5)], [rv, f]);
+        LoopImpl holeB = new([Line(6, 7), Line(7, 8), Line(8, 6)], [f, f, f]);
+        var face = new FaceImpl(new PlaneSurface(axis), axis, [outer, holeA, holeB]);
+        var warnings = new List<string>();
+
+        new MicroTopology(new RepairContext(new SolidImpl([new NodeImpl(GeomKind.Shell, [face], [f])], axis), warnings.Add)).MergeTouchingLoops();
+
+        Assert.Equal(2, face.Loops.Length);
+        LoopImpl joined = (LoopImpl)face.Loops[1];
+        Assert.True(SatText.Closes(joined));
+        Assert.Equal(8, joined.Edges.Count);
         Assert.Contains("joined 1 touching loop pair(s)", Assert.Single(warnings));
     }
 
