@@ -362,8 +362,8 @@ public sealed class SabTokenReader
     private string ReadWideString(int length)
     {
         if (length < 0) throw new SabFormatException($"Negative string length {length}", _pos);
-        // Lengths above int.MaxValue / 2 overflow when doubled.
-        Need(length * 2);
+        // The doubled length is taken as a long, so lengths above int.MaxValue / 2 do not overflow.
+        Need(2L * length);
         string s = Encoding.Unicode.GetString(_data, _pos, length * 2);
         _pos += length * 2;
         return s;
@@ -372,10 +372,10 @@ public sealed class SabTokenReader
     /// <summary>
     /// Bounds check for all raw reads; it does not move the position.
     /// </summary>
-    private void Need(int n)
+    private void Need(long n)
     {
-        // A very large n can overflow this sum.
-        if (_pos + n > _data.Length)
+        // n is compared with what is left, so a very large n cannot overflow a sum.
+        if (n > _data.Length - _pos)
             throw new SabFormatException($"Unexpected end of data, needed {n} bytes", _pos);
     }
 }

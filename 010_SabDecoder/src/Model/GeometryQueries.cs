@@ -41,12 +41,13 @@ public static class GeometryQueries
                 double zz = Vec3.Dot(d, ax);
                 double rad = (d - ax * zz).Length;
                 double r = c.MajorAxis.Length;
-                // For a true cone the radius grows by z·tan(half-angle). Both signs are tried and
-                // the smaller perpendicular distance, scaled by cos, is kept.
+                // For a true cone the radius grows by z·tan(half-angle). Both nappes are tried (that
+                // radius, and its negative past the apex) and the smaller perpendicular distance,
+                // scaled by cos, is kept.
                 return c.IsCylinder
                     ? Math.Abs(rad - r)
                     : Math.Min(Math.Abs(rad - r - zz * c.SinAngle / c.CosAngle) * Math.Abs(c.CosAngle),
-                               Math.Abs(rad - r + zz * c.SinAngle / c.CosAngle) * Math.Abs(c.CosAngle));
+                               Math.Abs(rad + r + zz * c.SinAngle / c.CosAngle) * Math.Abs(c.CosAngle));
             }
 
             case SplineSurface sp:

@@ -960,7 +960,7 @@ internal sealed class GeometryParser
         ["exactcur"] = "exact_int_cur",
         ["projcur"] = "proj_int_cur",
         ["exactsur"] = "exact_spl_sur",
-        ["sumsur"] = "cyl_spl_sur",
+        ["sumsur"] = "sum_spl_sur",
         ["orthosur"] = "ortho_spl_sur",
         ["rotsur"] = "rot_spl_sur",
         ["offsur"] = "off_spl_sur",

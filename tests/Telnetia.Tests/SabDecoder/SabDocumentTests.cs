@@ -119,6 +119,37 @@ public sealed class SabDocumentTests
     }
 
     [Fact]
+    public void A_sum_spline_surface_written_with_its_short_keyword_reads_its_sweep_as_a_curve()
+    {
+        // ASM (21800) writes a subtype version, and a cylinder sweep as a vector; a sum surface's sweep stays a curve.
+        const string sat = """
+            21800 0 1 0
+            @8 Telnetia @12 ACIS 32.0 NT @24 Mon Dec 14 12:00:00 2026
+            1 9.9999999999999995e-007 1e-010
+            spline-surface $-1 -1 $-1 forward { sumsur 0 straight 0 0 0 1 0 0 I I straight 0 0 0 0 1 0 I I 0 0 0 full nubs 1 1 open open none none 2 2 0 1 1 1 0 1 1 1 0 0 0 1 0 0 0 1 0 1 1 0 0 0 0 0 0 0 0 } I I I I #
+            End-of-ACIS-data
+            """;
+
+        SabDocument doc = SabDocument.FromText(sat);
+
+        Assert.Empty(doc.Diagnostics);
+        SplineSurfaceDefinition definition = ((SplineSurface)doc.OfType<SurfaceEntity>().Single().Geometry).Definition;
+        Assert.Equal("sum_spl_sur", definition.Kind);
+        Assert.Equal(new Vec3(0, 1, 0), definition.SweepVector);
+    }
+
+    [Fact]
+    public void A_cone_measures_a_point_on_its_mirror_image_as_off_its_surface()
+    {
+        // Radius 5 at the centre, widening by 1 a unit of height (45 degrees).
+        double w = Math.Sqrt(0.5);
+        var cone = new ConeSurface { Center = new Vec3(0, 0, 0), Axis = new Vec3(0, 0, 1), MajorAxis = new Vec3(5, 0, 0), SinAngle = w, CosAngle = w };
+
+        Assert.Equal(0, cone.DistanceTo(new Vec3(7, 0, 2))!.Value, 9);
+        Assert.Equal(4 * w, cone.DistanceTo(new Vec3(3, 0, 2))!.Value, 9);
+    }
+
+    [Fact]
     public void Truncated_input_is_refused()
     {
         byte[] sab = SabSamples.ToSab(SabSamples.Disc());
