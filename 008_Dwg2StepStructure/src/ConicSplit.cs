@@ -8,7 +8,7 @@ namespace Dwg2Step.Structure;
 /// </summary>
 public static class ConicSplit
 {
-    private const double HalfTurn = 3.141592654589793, FullTurn = 6.283184307179586, Tolerance = 1e-6;
+    private const double HalfTurn = System.Math.PI, FullTurn = 2 * System.Math.PI, Tolerance = 1e-6;
 
     /// <summary>Gate for full arcs. Off by default; turning it on lets the middle split also rebuild full
     /// circles and ellipses.</summary>
