@@ -202,8 +202,6 @@ public static class SurfaceIntersect
         (double, double, double) ellipseCenter = Add(cyl.Axis.Origin, Scale(a, tEllipse));
         double det = Dot(a, n);
         (double, double, double) localX = Norm(Sub(a, Scale(n, det)));
-        double denom = Math.Sqrt(1.0 - det * det);
-        if (denom < 1e-9) return null;
         // The semi-major axis is radius/cos(angle between the axis and the plane normal). Example:
         // radius 1 at 60 degrees to the normal gives 1/0.5 = 2. The minor axis stays equal to the
         // radius.

@@ -44,11 +44,7 @@ public sealed partial class MicroTopology
             }
             if (!done)
                 continue;
-            shell.Remove(face);
-            _ctx.Faces.Remove(face);
-            _ctx.ShellOf.Remove(face);
-            foreach (LoopImpl l in loops)
-                _ctx.Loops.Remove(l);
+            RemoveFace(face, shell);
             welded++;
         }
         Census("after sliver weld");
@@ -56,6 +52,16 @@ public sealed partial class MicroTopology
             return;
         _ctx.Widen(RepairContext.SliverWidth);
         _ctx.Warn($"welded {welded} sliver face(s) no wider than {RepairContext.SliverWidth * 1000:G3} um");
+    }
+
+    /// <summary>Take a face out of its shell and out of the pass's face, shell and loop lists.</summary>
+    private void RemoveFace(FaceImpl face, NodeImpl shell)
+    {
+        shell.Remove(face);
+        _ctx.Faces.Remove(face);
+        _ctx.ShellOf.Remove(face);
+        foreach (LoopImpl l in face.Loops.OfType<LoopImpl>())
+            _ctx.Loops.Remove(l);
     }
 
     /// <summary>

@@ -795,11 +795,7 @@ public sealed partial class MicroTopology
             // A face whose loops are all empty has no anchor and is kept.
             if (micro && anchor.HasValue && _ctx.ShellOf.TryGetValue(face, out NodeImpl shell))
             {
-                shell.Remove(face);
-                _ctx.Faces.Remove(face);
-                _ctx.ShellOf.Remove(face);
-                foreach (LoopImpl l in face.Loops)
-                    _ctx.Loops.Remove(l);
+                RemoveFace(face, shell);
                 _ctx.Warn($"removed micro face at ({anchor.Value.X:F2},{anchor.Value.Y:F2},{anchor.Value.Z:F2})");
             }
         }
