@@ -224,7 +224,7 @@ public sealed class ConversionEngine
         if (skipped > 0)
             warnings.Add($"{skipped} {(skipped == 1 ? "face" : "faces")} could not be built and {(skipped == 1 ? "was" : "were")} left out");
 
-        var report2 = new DiagnosticReport
+        var diagnosticReport = new DiagnosticReport
         {
             Drawing = drawing.Path,
             DwgVersion = drawing.DwgVersion,
@@ -233,7 +233,7 @@ public sealed class ConversionEngine
             Solids = solids,
             Warnings = [.. drawing.Warnings, .. warnings],
         };
-        return (bodies, report2, warnings);
+        return (bodies, diagnosticReport, warnings);
     }
 
     /// <summary>
