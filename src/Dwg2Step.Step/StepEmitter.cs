@@ -89,15 +89,15 @@ internal sealed class StepEmitter
         var u = _opts.Units;
         string dimensions(int length) => $"DIMENSIONAL_EXPONENTS({Num(length)},0.,0.,0.,0.,0.,0.)";
         int si(string prefix) => G(Complex("LENGTH_UNIT()", "NAMED_UNIT(*)", $"SI_UNIT({prefix},.METRE.)"));
-        int inches(string name, double mm) => G(Complex($"CONVERSION_BASED_UNIT({Str(name)},#{G($"LENGTH_MEASURE_WITH_UNIT(LENGTH_MEASURE({Num(mm)}),#{si(".MILLI.")})")})",
+        int imperial(string name, double mm) => G(Complex($"CONVERSION_BASED_UNIT({Str(name)},#{G($"LENGTH_MEASURE_WITH_UNIT(LENGTH_MEASURE({Num(mm)}),#{si(".MILLI.")})")})",
             "LENGTH_UNIT()", $"NAMED_UNIT(#{G(dimensions(1))})"));
         int length = u.Length switch
         {
             LengthUnit.Millimetre => si(".MILLI."),
             LengthUnit.Centimetre => si(".CENTI."),
             LengthUnit.Metre => si("$"),
-            LengthUnit.Inch => inches("INCH", 25.4),
-            LengthUnit.Foot => inches("FOOT", 304.8),
+            LengthUnit.Inch => imperial("INCH", 25.4),
+            LengthUnit.Foot => imperial("FOOT", 304.8),
             _ => throw new ArgumentOutOfRangeException(nameof(u.Length)),
         };
         int radian = G(Complex("NAMED_UNIT(*)", "PLANE_ANGLE_UNIT()", "SI_UNIT($,.RADIAN.)"));
@@ -225,7 +225,7 @@ internal sealed class StepEmitter
         LinearExtrusionSurface e => G($"SURFACE_OF_LINEAR_EXTRUSION('',#{Curve(e.Profile)},#{Vector(e.Direction, 3)})"),
         RevolutionSurface r => G($"SURFACE_OF_REVOLUTION('',#{Curve(r.Profile)},#{G($"AXIS1_PLACEMENT('',#{Point(r.Axis.Origin)},#{Dir(r.Axis.Axis)})")})"),
         OffsetSurface o => G($"OFFSET_SURFACE('',#{Surface(o.BasisSurface)},{Num(o.Distance)},{Bool(o.SelfIntersect)})"),
-        _ => throw Unheld(surface),
+        _ => throw Unsupported(surface),
     };
 
     /// <summary>A curve in model space (dim 3) or in a surface's parameter space (dim 2).</summary>
@@ -241,7 +241,7 @@ internal sealed class StepEmitter
         OffsetCurve o when dim == 3 => G($"OFFSET_CURVE_3D('',#{Curve(o.BasisCurve)},{Num(o.Distance)},.F.,#{Dir(o.RefDirection)})"),
         IntersectionCurve i when dim == 3 => G($"INTERSECTION_CURVE('',#{Curve(i.BasisCurve)},(#{OnSurface(i.Surface1, i.PCurve1)},#{OnSurface(i.Surface2, i.PCurve2)}),.CURVE_3D.)"),
         ParametricCurve p when dim == 3 => PCurve(p.ParentSurface, p.TwoD),
-        _ => throw Unheld(curve),
+        _ => throw Unsupported(curve),
     };
 
     private int OnSurface(ISurface surface, ICurve? pcurve) => pcurve is null ? Surface(surface) : PCurve(surface, pcurve);
@@ -327,7 +327,7 @@ internal sealed class StepEmitter
 
     private int G(string body) => Builder.AddDedup(body);
 
-    private NotSupportedException Unheld(object? record) => new(record is null
+    private NotSupportedException Unsupported(object? record) => new(record is null
         ? "A face or edge without geometry cannot be written to STEP."
         : $"{record.GetType().Name} has no entity in the STEP schema {_opts.Ap.SchemaIdentifier()}.");
 
