@@ -104,7 +104,7 @@ public static class DwgSolidExtractor
     {
         // Anything not clearly SAB is still treated as binary unless it looks like SAT text, so
         // unknown data stays as raw bytes.
-        bool isBinary = SabTokenReaderLooksBinary(blob) || !LooksLikeSatText(blob);
+        bool isBinary = LooksLikeSab(blob) || !LooksLikeSatText(blob);
         return new DwgSolid
         {
             Handle = e.Handle,
@@ -122,7 +122,7 @@ public static class DwgSolidExtractor
         };
     }
 
-    private static bool SabTokenReaderLooksBinary(byte[] blob)
+    private static bool LooksLikeSab(byte[] blob)
         => SabTokenReader.LooksLikeSab(blob);
 
     /// <remarks>The text flavour (SAT) starts with a handful of space-separated integers on one line before the first
