@@ -188,7 +188,7 @@ public static class Nurbs
         int nU = s.ControlPoints.GetLength(0), nV = s.ControlPoints.GetLength(1);
         bool rational = s.Rational && s.Weights != null;
 
-        // Step 1: trim along u for each row vi.
+        // Trim along u for each row vi.
         var rows = new BSplineCurve[nV];
         // Every row shares UKnots, so all rows are cut at the same knots and end up with the same
         // control count.
