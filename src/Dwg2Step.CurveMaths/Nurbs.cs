@@ -205,7 +205,7 @@ public static class Nurbs
 
         // After trimming, every row should have the same number of control points. Read the new u-net.
         int newNu = rows[0].ControlPoints.Length;
-        var newRows = new BSplineCurve[newNu];
+        var columns = new BSplineCurve[newNu];
         for (int ui = 0; ui < newNu; ui++)
         {
             var cps = new (double, double, double)[nV];
@@ -214,23 +214,23 @@ public static class Nurbs
             var col = new BSplineCurve(s.VDegree, cps, s.VKnots, s.VMultiplicities, false, rational, ws);
             var trimmed = Trim(col, v0, v1);
             if (trimmed is null) return null;
-            newRows[ui] = trimmed;
+            columns[ui] = trimmed;
         }
-        int newNv = newRows[0].ControlPoints.Length;
+        int newNv = columns[0].ControlPoints.Length;
 
         var P = new (double, double, double)[newNu, newNv];
         var W = rational ? new double[newNu, newNv] : null;
         for (int ui = 0; ui < newNu; ui++)
             for (int vi = 0; vi < newNv; vi++)
             {
-                P[ui, vi] = newRows[ui].ControlPoints[vi];
-                if (W != null) W[ui, vi] = newRows[ui].Weights![vi];
+                P[ui, vi] = columns[ui].ControlPoints[vi];
+                if (W != null) W[ui, vi] = columns[ui].Weights![vi];
             }
 
         // The u knots come from any trimmed row and the v knots from any trimmed column, since
         // they are identical across rows and across columns.
-        return new BSplineSurface(s.UDegree, s.VDegree, P, rows[0].Knots, newRows[0].Knots,
-            rows[0].Multiplicities, newRows[0].Multiplicities, false, false, rational, W);
+        return new BSplineSurface(s.UDegree, s.VDegree, P, rows[0].Knots, columns[0].Knots,
+            rows[0].Multiplicities, columns[0].Multiplicities, false, false, rational, W);
     }
 
     /// <summary>Trim the curve to the parameter range [<paramref name="u0"/>, <paramref name="u1"/>],
