@@ -109,13 +109,13 @@ public static class SurfaceIntersect
         if (Math.Abs(h) > Math.Abs(torus.MinorRadius) + 1e-9) return null;
         // Squared half-width of the tube at height h. Example: minor radius 2 and h=1.2 give
         // 4-1.44=2.56, so the half-width is 1.6.
-        double r = torus.MinorRadius * torus.MinorRadius - h * h;
-        if (r < 0) return null;
-        double er = Math.Sqrt(r);
+        double halfWidthSq = torus.MinorRadius * torus.MinorRadius - h * h;
+        if (halfWidthSq < 0) return null;
+        double halfWidth = Math.Sqrt(halfWidthSq);
         (double, double, double) center = Add(torus.Axis.Origin, Scale(ta, h));
         double dist = Math.Sqrt(DistSq(sp, center));
-        double outer = Math.Abs(torus.MajorRadius) + er;
-        double inner = Math.Abs(torus.MajorRadius) - er;
+        double outer = Math.Abs(torus.MajorRadius) + halfWidth;
+        double inner = Math.Abs(torus.MajorRadius) - halfWidth;
         // Of the outer and inner circles, the one closer to the start point is chosen. Example:
         // major 10 and half-width 1.6 give radii 11.6 and 8.4.
         double radius = Math.Abs(dist - outer) < Math.Abs(dist - inner) ? outer : inner;
@@ -195,13 +195,13 @@ public static class SurfaceIntersect
             // safe because its magnitude is at least 1e-9 here.
             double t = Dot(Sub(plane.Axis.Origin, cyl.Axis.Origin), n) / Dot(a, n);
             (double, double, double) center = Add(cyl.Axis.Origin, Scale(a, t));
-            (double, double, double) localZ = OrthogonalTo(a);
-            return new CircleCurve(new AxisPlacement(center, a, localZ), cyl.Radius);
+            (double, double, double) refDir = OrthogonalTo(a);
+            return new CircleCurve(new AxisPlacement(center, a, refDir), cyl.Radius);
         }
         double tEllipse = Dot(Sub(plane.Axis.Origin, cyl.Axis.Origin), n) / Dot(a, n);
         (double, double, double) ellipseCenter = Add(cyl.Axis.Origin, Scale(a, tEllipse));
-        double det = Dot(a, n);
-        (double, double, double) localX = Norm(Sub(a, Scale(n, det)));
+        double cosine = Dot(a, n);
+        (double, double, double) localX = Norm(Sub(a, Scale(n, cosine)));
         // The semi-major axis is radius/cos(angle between the axis and the plane normal). Example:
         // radius 1 at 60 degrees to the normal gives 1/0.5 = 2. The minor axis stays equal to the
         // radius.
@@ -223,8 +223,8 @@ public static class SurfaceIntersect
         // returned.
         if (r < 1e-12) return null;
         (double, double, double) center = Sub(sph.Axis.Origin, Scale(n, d));
-        (double, double, double) localZ = OrthogonalTo(n);
-        return new CircleCurve(new AxisPlacement(center, n, localZ), r);
+        (double, double, double) refDir = OrthogonalTo(n);
+        return new CircleCurve(new AxisPlacement(center, n, refDir), r);
     }
 
     private static (double, double, double) Norm((double, double, double) v)
