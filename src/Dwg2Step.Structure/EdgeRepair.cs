@@ -53,10 +53,9 @@ public static class EdgeRepair
         // ignored.
         if (source is TEdge tRaw && System.Math.Abs(tRaw.Tolerance) > 0)
         {
-            var reversed = paramReversed;
             // The first control point sits at the low parameter end. When the parameter runs
             // against the edge, the end vertex therefore goes first.
-            var (forLo, forHi) = reversed ? (end, start) : (start, end);
+            var (forLo, forHi) = paramReversed ? (end, start) : (start, end);
             bs = SnapClampedEndpoints(bs, forLo, forHi, System.Math.Abs(tRaw.Tolerance));
         }
         return bs;
