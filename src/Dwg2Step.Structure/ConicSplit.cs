@@ -26,10 +26,10 @@ public static class ConicSplit
 
         // The sweep ignores direction, so a range that runs backwards counts the same as one that
         // runs forwards.
-        var turns = System.Math.Abs(endParam - startParam);
-        if (turns <= HalfTurn) return null;
+        var sweep = System.Math.Abs(endParam - startParam);
+        if (sweep <= HalfTurn) return null;
         // A sweep of a full turn or more is left alone unless the gate is on.
-        if (turns >= FullTurn && !SplitFullTurns) return null;
+        if (sweep >= FullTurn && !SplitFullTurns) return null;
 
         // `slack` widens each endpoint check so a reconstruction that doesn't reach the endpoints exactly
         // still splits.

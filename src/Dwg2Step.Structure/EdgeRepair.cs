@@ -51,12 +51,12 @@ public static class EdgeRepair
 
         // Snapping applies only to a TEdge with a nonzero tolerance, and the tolerance's sign is
         // ignored.
-        if (source is TEdge tRaw && System.Math.Abs(tRaw.Tolerance) > 0)
+        if (source is TEdge tedge && System.Math.Abs(tedge.Tolerance) > 0)
         {
             // The first control point sits at the low parameter end. When the parameter runs
             // against the edge, the end vertex therefore goes first.
             var (forLo, forHi) = paramReversed ? (end, start) : (start, end);
-            bs = SnapClampedEndpoints(bs, forLo, forHi, System.Math.Abs(tRaw.Tolerance));
+            bs = SnapClampedEndpoints(bs, forLo, forHi, System.Math.Abs(tedge.Tolerance));
         }
         return bs;
     }
