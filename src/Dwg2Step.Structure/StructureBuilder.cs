@@ -140,13 +140,13 @@ public static class StructureBuilder
         // The cosine of the minor angle at the apex, where the tube crosses the axis.
         var z = -major / minor;
         // The tolerance scales with the tube size. A minor radius of 5 gives 5e-6.
-        var meter = 1e-6 * minor;
+        var tolerance = 1e-6 * minor;
 
         var apexes = new List<double>();
         foreach (var loop in unbuilt)
         {
             // A loop must have every vertex in the one point.
-            if (SinglePoint(loop, state, meter) is not { } point) return null;
+            if (SinglePoint(loop, state, tolerance) is not { } point) return null;
 
             // The point must lie on the axis.
             var origin = torus.Axis.Origin;
@@ -154,7 +154,7 @@ public static class StructureBuilder
             var along = offset.X * axis.X + offset.Y * axis.Y + offset.Z * axis.Z;
             var orth = (X: offset.X - along * axis.X, Y: offset.Y - along * axis.Y,
                 Z: offset.Z - along * axis.Z);
-            if (Math.Sqrt(orth.X * orth.X + orth.Y * orth.Y + orth.Z * orth.Z) > meter) return null;
+            if (Math.Sqrt(orth.X * orth.X + orth.Y * orth.Y + orth.Z * orth.Z) > tolerance) return null;
 
             // The apex satisfies along^2 + major^2 = minor^2.
             var sin = along / minor;
@@ -217,14 +217,14 @@ public static class StructureBuilder
             {
                 // A reversed traversal walks the halves in reverse order.
                 var half = senseOfLoop == Orientation.Forward ? k : built.Length - 1 - k;
-                var built_edge = built[half];
-                edges.Add(built_edge);
+                var builtEdge = built[half];
+                edges.Add(builtEdge);
                 senses.Add(senseOfLoop);
                 // This counts every kept edge, so a half or a coedge without a 2D curve leaves the
                 // face box incomplete.
                 uv.Seen();
 
-                TakePCurve(coedge, built_edge, surfaceRecord, state, uv,
+                TakePCurve(coedge, builtEdge, surfaceRecord, state, uv,
                     whole: built.Length == 1);
             }
         }
@@ -249,12 +249,12 @@ public static class StructureBuilder
 
         if (coedge.PCurve?.EffectiveCurve is not { Dimension: 2 } pc)
             return;
-        if (SplineTranslation.Convert(pc) is not { } field) return;
+        if (SplineTranslation.Convert(pc) is not { } pcurve) return;
 
         // Only an edge that was not split keeps the curve; keyed per surface.
-        if (whole) (edge.PCurves ??= new())[surfaceRecord] = field;
+        if (whole) (edge.PCurves ??= new())[surfaceRecord] = pcurve;
         // A split edge's curve still widens the box even though the edge does not keep it.
-        uv.Add(field);
+        uv.Add(pcurve);
     }
 
     /// <summary>
@@ -291,20 +291,20 @@ public static class StructureBuilder
                 if (placed[i]) continue;
                 // For a closed edge, start and end are the same vertex, so the vertex match cannot
                 // tell which way it runs.
-                var selfAnti = ReferenceEquals(edges[i].Start, edges[i].End);
+                var closedEdge = ReferenceEquals(edges[i].Start, edges[i].End);
 
                 if (ReferenceEquals(edges[i].Start, head))
                 {
                     chosen = i;
                     // A closed edge keeps the sense its coedge gave it. Other edges take the sense
                     // that makes their start meet the head.
-                    orientation = selfAnti ? senses[i] : Orientation.Forward;
+                    orientation = closedEdge ? senses[i] : Orientation.Forward;
                     tail = edges[i].End;
                 }
                 else if (ReferenceEquals(edges[i].End, head))
                 {
                     chosen = i;
-                    orientation = selfAnti ? senses[i] : Orientation.Reversed;
+                    orientation = closedEdge ? senses[i] : Orientation.Reversed;
                     tail = edges[i].Start;
                 }
             }
@@ -572,12 +572,12 @@ public static class StructureBuilder
 
         var r0 = Column(0);
         var r2 = Column(2);
-        var buildume = placement.ApplyToPoint(transform.Translation);
+        var placedTranslation = placement.ApplyToPoint(transform.Translation);
         // The placement's translation is carried through the same inverse columns and then
         // subtracted, so the location is expressed in the same frame as the axes.
         var off = r0 * placement.Translation.X + Column(1) * placement.Translation.Y
             + r2 * placement.Translation.Z;
-        var location = buildume - off;
+        var location = placedTranslation - off;
         return new AxisPlacement(
             (location.X, location.Y, location.Z),
             (r2.X, r2.Y, r2.Z),
