@@ -978,7 +978,7 @@ public sealed partial class MicroTopology
     /// Replace every use of the drop loop's edges by the matching runs of kept edges, running the
     /// drop loop backwards along the kept loop, and re-point the drop side's vertices onto the kept ones.
     /// </summary>
-    private bool WeldSides(LoopImpl keepLoop, LoopImpl dropLoop, LoopImpl sliverLoop2 = null)
+    private bool WeldSides(LoopImpl keepLoop, LoopImpl dropLoop, LoopImpl sliverLoop = null)
     {
         static IVertex From(IEdge edge, Core.Orientation sense) => sense != Core.Orientation.Forward ? edge.End : edge.Start;
         static IVertex To(IEdge edge, Core.Orientation sense) => sense != Core.Orientation.Forward ? edge.Start : edge.End;
@@ -1095,7 +1095,7 @@ public sealed partial class MicroTopology
                 repoint[dFrom] = KTo(lastKept);
             foreach (LoopImpl other in _ctx.Loops)
             {
-                if (other == keepLoop || other == dropLoop || other == sliverLoop2)
+                if (other == keepLoop || other == dropLoop || other == sliverLoop)
                     continue;
                 for (int i = other.Edges.Count - 1; i >= 0; i--)
                 {
@@ -1278,10 +1278,10 @@ public sealed partial class MicroTopology
         if (e.Curve is BSplineCurve && chord > 1e-9 && chord <= 0.01 && e.Start != e.End
             && SeamFrame.Trace(e, Core.Orientation.Forward) is { } traced)
         {
-            double tangentLen = chord;
+            double reach = chord;
             foreach ((double X, double Y, double Z) q in traced)
-                tangentLen = Math.Max(tangentLen, SeamFrame.Dist(q, e.Start.Point));
-            return tangentLen;
+                reach = Math.Max(reach, SeamFrame.Dist(q, e.Start.Point));
+            return reach;
         }
         // A line adds nothing to its chord; an unknown curve returns MaxValue, which keeps it out
         // of every micro test.
@@ -1512,12 +1512,12 @@ public sealed partial class MicroTopology
 
     private static double ConicParam(ICurve curve, (double X, double Y, double Z) p)
     {
-        var (c, majView, minView, major, minor) = ConicFrame(curve);
+        var (c, majorDir, minorDir, major, minor) = ConicFrame(curve);
         var d = (X: p.X - c.X, Y: p.Y - c.Y, Z: p.Z - c.Z);
         // Dividing by the semi-axes gives the ellipse's eccentric angle, matching the
         // parametrisation used by EdgeParams.
-        return Math.Atan2(((d.X * minView.X) + (d.Y * minView.Y) + (d.Z * minView.Z)) / minor,
-                          ((d.X * majView.X) + (d.Y * majView.Y) + (d.Z * majView.Z)) / major);
+        return Math.Atan2(((d.X * minorDir.X) + (d.Y * minorDir.Y) + (d.Z * minorDir.Z)) / minor,
+                          ((d.X * majorDir.X) + (d.Y * majorDir.Y) + (d.Z * majorDir.Z)) / major);
     }
 
     private static double DistToSegment((double X, double Y, double Z) p, (double X, double Y, double Z) a, (double X, double Y, double Z) b)
