@@ -352,7 +352,7 @@ public sealed class SeamFrame
 
     // The first edge other than a line that crosses the line at angle u0, its index in the
     // loop, and its kind.
-    public (IEdge? curve, int curveSense, int kind) FindCrossing(LoopImpl l, double u0)
+    public (IEdge? curve, int index, int kind) FindCrossing(LoopImpl l, double u0)
     {
         for (int i = 0; i < l.Edges.Count; i++)
         {

@@ -361,7 +361,7 @@ public sealed class SeamsAndBands
         // past 2π still tests correctly.
         bool uInBlocked(double u0) { foreach (var b in blocked) { if (WrapPositive(u0 - b.lo) <= WrapPositive(b.hi - b.lo)) return true; } return false; }
 
-        (IVertex vertex, int laIdx, IEdge? edge, int edgeIdx, double u, int posInEdge)? seam = null;
+        (IVertex vertex, int laIdx, IEdge? edge, int edgeIdx, double u, int kind)? seam = null;
         for (int i = 0; i < la.Edges.Count; i++)
         {
             var v = la.Senses[i] == Orientation.Forward ? la.Edges[i].End : la.Edges[i].Start;
@@ -377,10 +377,10 @@ public sealed class SeamsAndBands
             // A vertex of lb already at this angle is used directly and ends the search; no edge
             // needs splitting.
             if (vi >= 0) { seam = (v, i, null, vi, u, 0); break; }
-            var (cut, cutIdx, cutPos) = frame.FindCrossing(lb, u);
+            var (cut, cutIdx, cutKind) = frame.FindCrossing(lb, u);
             if (cut is null) continue;
-            // prefer the crossing closest to the start of its edge
-            if (seam is null || cutPos < seam.Value.posInEdge) seam = (v, i, cut, cutIdx, u, cutPos);
+            // prefer a circle or ellipse crossing to a spline one
+            if (seam is null || cutKind < seam.Value.kind) seam = (v, i, cut, cutIdx, u, cutKind);
         }
         if (seam is null) { if (dbg) System.Console.Error.WriteLine("SEAMDBG   bail: no seam angle found"); return; }
         if (dbg) System.Console.Error.WriteLine($"SEAMDBG   seam at u={seam.Value.u:G4} viaVertex={seam.Value.edge is null}");
