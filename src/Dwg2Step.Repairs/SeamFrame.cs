@@ -158,12 +158,12 @@ public sealed class SeamFrame
                 if (!EdgeRange(bs, e, out double lo, out double hi)) return null;
                 if (sense == Orientation.Reversed) (lo, hi) = (hi, lo);
                 var (tmin, tmax) = Nurbs.Domain(bs);
-                double np = tmax - tmin;
+                double period = tmax - tmin;
                 for (int i = 0; i <= 24; i++)
                 {
                     // On a closed spline a span shifted by a period is folded back into the domain
                     // before evaluation.
-                    double t = lo + (hi - lo) * i / 24; if (bs.Closed) { while (t > tmax) t -= np; while (t < tmin) t += np; }
+                    double t = lo + (hi - lo) * i / 24; if (bs.Closed) { while (t > tmax) t -= period; while (t < tmin) t += period; }
                     pts.Add(Nurbs.Evaluate(bs, t));
                 }
                 break;

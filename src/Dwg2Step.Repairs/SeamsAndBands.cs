@@ -52,7 +52,7 @@ public sealed class SeamsAndBands
                 default: continue;
             }
             if (face.Loops.Length != 1) continue;
-            if (face.Loops[0] is not LoopImpl loopArr) continue;
+            if (face.Loops[0] is not LoopImpl loop) continue;
 
             // Collects the edges strictly between positions from and to, going forward and
             // wrapping; from == to gives the whole loop except that edge.
@@ -69,18 +69,18 @@ public sealed class SeamsAndBands
             var frame = new SeamFrame(axis, null);
             int pairA = -1, pairB = -1;
             IEdge? seamEdge = null;
-            for (int i = 0; i < loopArr.Edges.Count && seamEdge is null; i++)
+            for (int i = 0; i < loop.Edges.Count && seamEdge is null; i++)
             {
-                if (loopArr.Edges[i].Curve is not LineCurve) continue;
-                for (int j = i + 1; j < loopArr.Edges.Count; j++)
-                    if (loopArr.Edges[j] == loopArr.Edges[i] && loopArr.Senses[i] != loopArr.Senses[j])
-                    { seamEdge = loopArr.Edges[i]; if (loopArr.Senses[i] == Orientation.Forward) { pairA = i; pairB = j; } else { pairA = j; pairB = i; } break; }
+                if (loop.Edges[i].Curve is not LineCurve) continue;
+                for (int j = i + 1; j < loop.Edges.Count; j++)
+                    if (loop.Edges[j] == loop.Edges[i] && loop.Senses[i] != loop.Senses[j])
+                    { seamEdge = loop.Edges[i]; if (loop.Senses[i] == Orientation.Forward) { pairA = i; pairB = j; } else { pairA = j; pairB = i; } break; }
             }
             if (seamEdge is null) continue;
 
             // Probe for a B-spline edge whose trace wraps more than π around the axis.
             bool largeRim = false;
-            foreach (var edge in loopArr.Edges)
+            foreach (var edge in loop.Edges)
             {
                 if (edge.Curve is not BSplineCurve) continue;
                 var samples = SeamFrame.Trace(edge, Orientation.Forward);
@@ -101,7 +101,7 @@ public sealed class SeamsAndBands
             foreach (var which in new[] { 1, 2 })
             {
                 var (from, to) = which == 1 ? (pairA, pairB) : (pairB, pairA);
-                var chain = chainFor(loopArr, from, to);
+                var chain = chainFor(loop, from, to);
                 var probe = new LoopImpl(chain.Select(t => t.edge).ToArray(), chain.Select(t => t.sense).ToArray());
                 IEdge? cut = frame.FindCrossing(probe, midReferenceU).Item1;
                 if (cut is null) { ok = false; break; }
@@ -118,17 +118,17 @@ public sealed class SeamsAndBands
                 pairA = pairB = -1;
                 // Splitting shifts edge positions, so the seam's forward and reverse uses are
                 // located again before the second side is cut.
-                for (int k = 0; k < loopArr.Edges.Count; k++)
+                for (int k = 0; k < loop.Edges.Count; k++)
                 {
-                    if (loopArr.Edges[k] != seamEdge) continue;
-                    if (loopArr.Senses[k] == Orientation.Forward) pairA = k; else pairB = k;
+                    if (loop.Edges[k] != seamEdge) continue;
+                    if (loop.Senses[k] == Orientation.Forward) pairA = k; else pairB = k;
                 }
             }
             // Both cuts must exist and differ; a shared vertex would give a bridge of zero length.
             if (!ok || mid1 is null || mid2 is null || mid1 == mid2) continue;
 
-            var chainAB = chainFor(loopArr, pairA, pairB);
-            var chainBA = chainFor(loopArr, pairB, pairA);
+            var chainAB = chainFor(loop, pairA, pairB);
+            var chainBA = chainFor(loop, pairB, pairA);
             // Each cut index counts the edges up to and including the one ending at its cut
             // vertex; a missing vertex gives 0 and stops the split.
             int cutAB = chainAB.FindIndex(t => EndVertex(t) == mid1) + 1;
@@ -163,7 +163,7 @@ public sealed class SeamsAndBands
             // face as it was.
             if (!Closes(loopA) || !Closes(loopB)) continue;
 
-            _ctx.Loops.Remove(loopArr);
+            _ctx.Loops.Remove(loop);
             _ctx.Loops.Add(loopA);
             _ctx.Loops.Add(loopB);
             face.Loops = new ILoop[] { loopA };
@@ -386,8 +386,8 @@ public sealed class SeamsAndBands
         if (dbg) System.Console.Error.WriteLine($"SEAMDBG   seam at u={seam.Value.u:G4} viaVertex={seam.Value.edge is null}");
 
         IVertex mid;
-        int DAB;
-        if (seam.Value.edge is null) { DAB = seam.Value.edgeIdx; mid = lb.Senses[seam.Value.edgeIdx] == Orientation.Forward ? lb.Edges[seam.Value.edgeIdx].End : lb.Edges[seam.Value.edgeIdx].Start; }
+        int lbIdx;
+        if (seam.Value.edge is null) { lbIdx = seam.Value.edgeIdx; mid = lb.Senses[seam.Value.edgeIdx] == Orientation.Forward ? lb.Edges[seam.Value.edgeIdx].End : lb.Edges[seam.Value.edgeIdx].Start; }
         else
         {
             var m = frame.SplitAt(seam.Value.edge, seam.Value.u, out mid);
@@ -399,10 +399,10 @@ public sealed class SeamsAndBands
             else foreach (var loop0 in _ctx.Loops) loop0.Replace(seam.Value.edge, m);
             // The split changes lb's edge list, so the index of the edge ending at mid is looked
             // up again.
-            DAB = -1;
+            lbIdx = -1;
             for (int i = 0; i < lb.Edges.Count; i++)
-                if (lb.Senses[i] == Orientation.Forward ? lb.Edges[i].End == mid : lb.Edges[i].Start == mid) { DAB = i; break; }
-            if (DAB < 0) { if (dbg) System.Console.Error.WriteLine("SEAMDBG   bail: seam vertex not found after split"); return; }
+                if (lb.Senses[i] == Orientation.Forward ? lb.Edges[i].End == mid : lb.Edges[i].Start == mid) { lbIdx = i; break; }
+            if (lbIdx < 0) { if (dbg) System.Console.Error.WriteLine("SEAMDBG   bail: seam vertex not found after split"); return; }
         }
 
         // ── build the seam: one rule, per surface ───────────────────────────
@@ -491,12 +491,12 @@ public sealed class SeamsAndBands
             double r = torus.MinorRadius;
             // The arc's centre sits on the axis, raised by the minor circle's height at the seam
             // vertex's minor angle, and its radius is the distance out to the tube at that angle.
-            var fiPoint = (axis.Origin.Item1 + axisDir.Item1 * r * System.Math.Sin(vCircle),
-                           axis.Origin.Item2 + axisDir.Item2 * r * System.Math.Sin(vCircle),
-                           axis.Origin.Item3 + axisDir.Item3 * r * System.Math.Sin(vCircle));
+            var arcCenter = (axis.Origin.Item1 + axisDir.Item1 * r * System.Math.Sin(vCircle),
+                             axis.Origin.Item2 + axisDir.Item2 * r * System.Math.Sin(vCircle),
+                             axis.Origin.Item3 + axisDir.Item3 * r * System.Math.Sin(vCircle));
             double radius = torus.MajorRadius + r * System.Math.Cos(vCircle);
             if (radius < 1e-9) { if (dbg) System.Console.Error.WriteLine("SEAMDBG   bail: seam arc radius"); return; }
-            var arc = new CircleCurve(new AxisPlacement(fiPoint, axis.Axis, axis.RefDir), radius);
+            var arc = new CircleCurve(new AxisPlacement(arcCenter, axis.Axis, axis.RefDir), radius);
 
             // Each seam arc must stay under π so the wrap below is unambiguous. Example: dsU = 4.0
             // gives Ceiling(4.0 / 3.14159) = 2 pieces of 2.0 each.
@@ -505,7 +505,7 @@ public sealed class SeamsAndBands
             // Intermediate vertices are laid from the far end back, so ring runs from mid to the
             // seam vertex, the same direction as the straight seam of the other surfaces.
             for (int k = pieces - 1; k >= 1; k--)
-                ring.Add(new VertexImpl(frame.MajorPoint(uA + dirA * dsU * k / pieces, radius, fiPoint), -1));
+                ring.Add(new VertexImpl(frame.MajorPoint(uA + dirA * dsU * k / pieces, radius, arcCenter), -1));
             ring.Add(seam.Value.vertex);
             for (int k = 0; k + 1 < ring.Count; k++)
             {
@@ -534,7 +534,7 @@ public sealed class SeamsAndBands
         // each direction.
         add(la, seam.Value.laIdx);                 // ends at seam.vertex
         for (int k = seamPath.Count - 1; k >= 0; k--) { edges.Add(seamPath[k]); senses.Add(Orientation.Reversed); }   // seam back to the cut point
-        add(lb, DAB);                              // round lb, ending at the cut point
+        add(lb, lbIdx);                            // round lb, ending at the cut point
         foreach (var e in seamPath) { edges.Add(e); senses.Add(Orientation.Forward); }                             // seam back to seam.vertex
         var merged = new LoopImpl(edges.ToArray(), senses.ToArray());
         _ctx.Loops.Add(merged);
