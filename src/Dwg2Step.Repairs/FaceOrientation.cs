@@ -425,7 +425,7 @@ namespace Dwg2Step.Repairs
                 {
                     if (e.Curve is not CircleCurve c
                         || System.Math.Abs(adot(anorm(c.Axis.Axis), Z)) < 1 - 1e-9
-                        || alen(co(c.Axis.Origin)) > 1e-6 * r) { rimSet = false; break; }
+                        || alen(OffAxis(c.Axis.Origin)) > 1e-6 * r) { rimSet = false; break; }
                     if (rc == null) rc = c;
                     else if (System.Math.Abs(c.Radius - rc.Radius) > 1e-6 * r || alen(asub(c.Axis.Origin, rc.Axis.Origin)) > 1e-6 * r) { rimSet = false; break; }
                 }
@@ -458,7 +458,7 @@ namespace Dwg2Step.Repairs
             // A zero-length arc returns without a warning, and the face stays a torus.
             if (uHi - uLo < 1e-9) return;
 
-            (double, double, double) co((double, double, double) p) { var q = asub(p, C); return asub(q, ascale(Z, adot(q, Z))); }
+            (double, double, double) OffAxis((double, double, double) p) { var q = asub(p, C); return asub(q, ascale(Z, adot(q, Z))); }
 
             // a rim at an end of the arc that is no apex receives the seam
             LoopImpl rimLoop = null;
@@ -476,11 +476,11 @@ namespace Dwg2Step.Repairs
                 rimLoop = rims[ri].loop;
                 // phase about the axis of the other loops' vertices; the seam starts at the
                 // rim vertex farthest from all of them
-                var d0 = anorm(co(rimLoop.Edges[0].Start.Point));
+                var d0 = anorm(OffAxis(rimLoop.Edges[0].Start.Point));
                 var Y0 = across(Z, d0);
                 double Phase((double, double, double) p)
                 {
-                    var ph = co(p);
+                    var ph = OffAxis(p);
                     return System.Math.Atan2(adot(ph, Y0), adot(ph, d0));
                 }
                 var others = new System.Collections.Generic.List<double>();
@@ -489,7 +489,7 @@ namespace Dwg2Step.Repairs
                     if (ReferenceEquals(q, rimLoop) || q is not LoopImpl lq) continue;
                     foreach (var pedge in lq.Edges)
                         foreach (var v in new[] { pedge.Start, pedge.End })
-                            if (alen(co(v.Point)) > 1e-9 * r) others.Add(Phase(v.Point));
+                            if (alen(OffAxis(v.Point)) > 1e-9 * r) others.Add(Phase(v.Point));
                 }
                 VertexImpl best = null; double bestGap = -1;
                 foreach (var a in rimLoop.Edges)
@@ -521,8 +521,8 @@ namespace Dwg2Step.Repairs
                         _ctx.Warn($"spindle cap (R={R:G5}, r={r:G5}): no clear meridian for the seam; left as a torus");
                         return;
                     }
-                    var mccu = anorm(aadd(ascale(d0, System.Math.Cos(phim)), ascale(Y0, System.Math.Sin(phim))));
-                    var cPole = aadd(rims[ri].c.Axis.Origin, ascale(mccu, rims[ri].c.Radius));
+                    var poleDir = anorm(aadd(ascale(d0, System.Math.Cos(phim)), ascale(Y0, System.Math.Sin(phim))));
+                    var cPole = aadd(rims[ri].c.Axis.Origin, ascale(poleDir, rims[ri].c.Radius));
                     poleVertex = (VertexImpl)SplitEdgeAt(rimLoop.Edges[0], cPole);
                 }
                 else
@@ -535,7 +535,7 @@ namespace Dwg2Step.Repairs
                     poleVertex = best;
                 }
                 // The seam's meridian plane passes through the pole vertex.
-                dRef = anorm(co(poleVertex.Point));
+                dRef = anorm(OffAxis(poleVertex.Point));
             }
             else
             {
@@ -582,8 +582,8 @@ namespace Dwg2Step.Repairs
                     spokeEdges.Add(e); spokeSenses.Add(s);
                     // This is the vertex the walk reaches at the end of this edge. The seam goes
                     // in once, right after the walk arrives at the pole.
-                    var dep = (s == Orientation.Forward ? e.End : e.Start);
-                    if (!done && ReferenceEquals(dep, poleVertex))
+                    var reached = (s == Orientation.Forward ? e.End : e.Start);
+                    if (!done && ReferenceEquals(reached, poleVertex))
                     {
                         spokeEdges.Add(poleSeg); spokeSenses.Add(poleEnd ? Orientation.Forward : Orientation.Reversed);
                         spokeEdges.Add(poleSeg); spokeSenses.Add(poleEnd ? Orientation.Reversed : Orientation.Forward);
