@@ -68,12 +68,11 @@ namespace Dwg2Step.Repairs
                 // so only small absolute mismatches are repaired.
                 if (best < 1e-6 || best > 0.1) continue;
                 var moved = cone.Axis with { Origin = rim.Axis.Origin };
-                var na = moved;
                 // Direction and reference stay as they were. Only the origin moves, and the radius
                 // there is the rim's radius whichever sign matched.
-                f.Surface = new ConicalSurface(na, rim.Radius, cone.SemiAngle);
+                f.Surface = new ConicalSurface(moved, rim.Radius, cone.SemiAngle);
                 // The face placement is kept equal to the new surface placement.
-                f.Axis = na;
+                f.Axis = moved;
                 fixedCount++;
             }
             if (fixedCount > 0)
