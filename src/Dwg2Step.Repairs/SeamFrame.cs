@@ -158,12 +158,12 @@ public sealed class SeamFrame
                 if (!EdgeRange(bs, e, out double lo, out double hi)) return null;
                 if (sense == Orientation.Reversed) (lo, hi) = (hi, lo);
                 var (tmin, tmax) = Nurbs.Domain(bs);
-                double np = tmax - tmin;
+                double period = tmax - tmin;
                 for (int i = 0; i <= 24; i++)
                 {
                     // On a closed spline a span shifted by a period is folded back into the domain
                     // before evaluation.
-                    double t = lo + (hi - lo) * i / 24; if (bs.Closed) { while (t > tmax) t -= np; while (t < tmin) t += np; }
+                    double t = lo + (hi - lo) * i / 24; if (bs.Closed) { while (t > tmax) t -= period; while (t < tmin) t += period; }
                     pts.Add(Nurbs.Evaluate(bs, t));
                 }
                 break;
@@ -352,7 +352,7 @@ public sealed class SeamFrame
 
     // The first edge other than a line that crosses the line at angle u0, its index in the
     // loop, and its kind.
-    public (IEdge? curve, int curveSense, int kind) FindCrossing(LoopImpl l, double u0)
+    public (IEdge? curve, int index, int kind) FindCrossing(LoopImpl l, double u0)
     {
         for (int i = 0; i < l.Edges.Count; i++)
         {
