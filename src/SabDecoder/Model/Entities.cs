@@ -69,7 +69,7 @@ public sealed class AsmHeaderEntity : Entity
 
 public abstract class PatternedEntity : Entity
 {
-    public int ReservedPointerIndex { get; init; } = -1;
+    public int PatternIndex { get; init; } = -1;
 }
 
 public sealed class Body : PatternedEntity

@@ -96,24 +96,24 @@ internal sealed class EntityParser
             case "body":
                 return new Body
                 {
-                    AttributeIndex = attribute, Id = id, ReservedPointerIndex = pattern,
+                    AttributeIndex = attribute, Id = id, PatternIndex = pattern,
                     LumpIndex = c.ReadPointer(), WireIndex = c.ReadPointer(), TransformIndex = c.ReadPointer(),
                 };
             case "lump":
                 return new Lump
                 {
-                    AttributeIndex = attribute, Id = id, ReservedPointerIndex = pattern,
+                    AttributeIndex = attribute, Id = id, PatternIndex = pattern,
                     NextIndex = c.ReadPointer(), ShellIndex = c.ReadPointer(), BodyIndex = c.ReadPointer(),
                 };
             case "shell":
                 return new Shell
                 {
-                    AttributeIndex = attribute, Id = id, ReservedPointerIndex = pattern,
+                    AttributeIndex = attribute, Id = id, PatternIndex = pattern,
                     NextIndex = c.ReadPointer(), SubshellIndex = c.ReadPointer(), FaceIndex = c.ReadPointer(),
                     WireIndex = c.ReadPointer(), LumpIndex = c.ReadPointer(),
                 };
             case "subshell":
-                return new Subshell { AttributeIndex = attribute, Id = id, ReservedPointerIndex = pattern };
+                return new Subshell { AttributeIndex = attribute, Id = id, PatternIndex = pattern };
             case "face":
             {
                 int next = c.ReadPointer(), loop = c.ReadPointer(), shell = c.ReadPointer(),
@@ -122,7 +122,7 @@ internal sealed class EntityParser
                 bool doubleSided = c.ReadLogical("single", "double");
                 return new Face
                 {
-                    AttributeIndex = attribute, Id = id, ReservedPointerIndex = pattern,
+                    AttributeIndex = attribute, Id = id, PatternIndex = pattern,
                     NextIndex = next, LoopIndex = loop, ShellIndex = shell, SubshellIndex = subshell,
                     SurfaceIndex = surface, Reversed = reversed, DoubleSided = doubleSided,
                     ContainmentIn = doubleSided ? c.ReadLogical("out", "in") : null,
@@ -131,7 +131,7 @@ internal sealed class EntityParser
             case "loop":
                 return new Loop
                 {
-                    AttributeIndex = attribute, Id = id, ReservedPointerIndex = pattern,
+                    AttributeIndex = attribute, Id = id, PatternIndex = pattern,
                     NextIndex = c.ReadPointer(), CoedgeIndex = c.ReadPointer(), FaceIndex = c.ReadPointer(),
                 };
             case "coedge":
@@ -145,13 +145,13 @@ internal sealed class EntityParser
                 return type == "coedge"
                     ? new Coedge
                     {
-                        AttributeIndex = attribute, Id = id, ReservedPointerIndex = pattern,
+                        AttributeIndex = attribute, Id = id, PatternIndex = pattern,
                         NextIndex = next, PrevIndex = prev, PartnerIndex = partner, EdgeIndex = edge,
                         Reversed = reversed, LoopIndex = loop, ExtraInt = extra, PCurveIndex = pcurve,
                     }
                     : new TCoedge
                     {
-                        AttributeIndex = attribute, Id = id, ReservedPointerIndex = pattern,
+                        AttributeIndex = attribute, Id = id, PatternIndex = pattern,
                         NextIndex = next, PrevIndex = prev, PartnerIndex = partner, EdgeIndex = edge,
                         Reversed = reversed, LoopIndex = loop, ExtraInt = extra, PCurveIndex = pcurve,
                         CurvePointerIndex = c.ReadPointer(), StartParam = c.ReadDouble(), EndParam = c.ReadDouble(),
@@ -171,13 +171,13 @@ internal sealed class EntityParser
                 return type == "edge"
                     ? new Edge
                     {
-                        AttributeIndex = attribute, Id = id, ReservedPointerIndex = pattern,
+                        AttributeIndex = attribute, Id = id, PatternIndex = pattern,
                         StartVertexIndex = start, StartParam = startParam, EndVertexIndex = end, EndParam = endParam,
                         CoedgeIndex = coedge, CurveIndex = curve, Reversed = reversed, Convexity = convexity,
                     }
                     : new TEdge
                     {
-                        AttributeIndex = attribute, Id = id, ReservedPointerIndex = pattern,
+                        AttributeIndex = attribute, Id = id, PatternIndex = pattern,
                         StartVertexIndex = start, StartParam = startParam, EndVertexIndex = end, EndParam = endParam,
                         CoedgeIndex = coedge, CurveIndex = curve, Reversed = reversed, Convexity = convexity,
                         Tolerance = c.ReadDouble(),
@@ -192,12 +192,12 @@ internal sealed class EntityParser
                 return type == "vertex"
                     ? new Vertex
                     {
-                        AttributeIndex = attribute, Id = id, ReservedPointerIndex = pattern,
+                        AttributeIndex = attribute, Id = id, PatternIndex = pattern,
                         EdgeIndex = edge, ExtraInt = extra, PointIndex = point,
                     }
                     : new TVertex
                     {
-                        AttributeIndex = attribute, Id = id, ReservedPointerIndex = pattern,
+                        AttributeIndex = attribute, Id = id, PatternIndex = pattern,
                         EdgeIndex = edge, ExtraInt = extra, PointIndex = point,
                         StoredTolerance1 = c.ReadDouble(),
                     };
@@ -205,18 +205,18 @@ internal sealed class EntityParser
             case "wire":
                 return new Wire
                 {
-                    AttributeIndex = attribute, Id = id, ReservedPointerIndex = pattern,
+                    AttributeIndex = attribute, Id = id, PatternIndex = pattern,
                     NextIndex = c.ReadPointer(), CoedgeIndex = c.ReadPointer(), OwnerIndex = c.ReadPointer(),
                 };
             case "point":
                 return new PointEntity
                 {
-                    AttributeIndex = attribute, Id = id, ReservedPointerIndex = pattern, Position = c.ReadPosition(),
+                    AttributeIndex = attribute, Id = id, PatternIndex = pattern, Position = c.ReadPosition(),
                 };
             case "pcurve":
                 return new CurveEntity
                 {
-                    AttributeIndex = attribute, Id = id, ReservedPointerIndex = pattern,
+                    AttributeIndex = attribute, Id = id, PatternIndex = pattern,
                     Geometry = _geometry.ReadCurveFields(c, "pcurve"),
                 };
             default:
@@ -227,12 +227,12 @@ internal sealed class EntityParser
                 return type.EndsWith("-surface", StringComparison.Ordinal)
                     ? new SurfaceEntity
                     {
-                        AttributeIndex = attribute, Id = id, ReservedPointerIndex = pattern,
+                        AttributeIndex = attribute, Id = id, PatternIndex = pattern,
                         Geometry = _geometry.ReadSurfaceFields(c, kind),
                     }
                     : new CurveEntity
                     {
-                        AttributeIndex = attribute, Id = id, ReservedPointerIndex = pattern,
+                        AttributeIndex = attribute, Id = id, PatternIndex = pattern,
                         Geometry = _geometry.ReadCurveFields(c, kind),
                     };
             }
