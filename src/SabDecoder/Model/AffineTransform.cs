@@ -130,14 +130,14 @@ public sealed class AffineTransform
 
     public AffineTransform WithFlags()
     {
-        bool uniformScaleMatrix = IsSimilarity;
+        bool similarity = IsSimilarity;
         double det = Determinant;
         var (a0, a1, a2) = LinearRows;
         // For a similarity, s is the common row length, so a pure uniform scale with no rotation
         // is not flagged as a rotation.
-        double s = uniformScaleMatrix ? a0.Length : 1;
+        double s = similarity ? a0.Length : 1;
         // Anything that is not a similarity is flagged as a rotation as well as a shear.
-        bool rot = !uniformScaleMatrix
+        bool rot = !similarity
             || (a0 - Vec3.UnitX * s).Length > 1e-12 * Math.Max(1, s)
             || (a1 - Vec3.UnitY * s).Length > 1e-12 * Math.Max(1, s)
             || (a2 - Vec3.UnitZ * s).Length > 1e-12 * Math.Max(1, s);
@@ -146,7 +146,7 @@ public sealed class AffineTransform
             Row0 = Row0, Row1 = Row1, Row2 = Row2, Translation = Translation, Scale = Scale,
             HasRotation = rot,
             HasReflection = det < 0,
-            HasShear = !uniformScaleMatrix,
+            HasShear = !similarity,
         };
     }
 
