@@ -18,29 +18,29 @@ public sealed class SatTextTokenizer
 
 	public FileHeader ReadHeader()
 	{
-		string[] a = ReadLine().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-		if (a.Length < 4)
+		string[] ints = ReadLine().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+		if (ints.Length < 4)
 			throw new SabFormatException("SAT header line 1 must have four integers", 0);
-		string b = ReadLine();
+		string strings = ReadLine();
 		int p = 0;
-		string product = ReadCountedString(b, ref p);
-		string acis = ReadCountedString(b, ref p);
-		string date = ReadCountedString(b, ref p);
-		string[] c = ReadLine().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+		string product = ReadCountedString(strings, ref p);
+		string acis = ReadCountedString(strings, ref p);
+		string date = ReadCountedString(strings, ref p);
+		string[] doubles = ReadLine().Split(' ', StringSplitOptions.RemoveEmptyEntries);
 		CultureInfo inv = CultureInfo.InvariantCulture;
 		return new FileHeader
 		{
 			IsBinary = false,
-			VersionNumber = int.Parse(a[0], inv),
-			DeclaredRecordCount = int.Parse(a[1], inv),
-			DeclaredBodyCount = int.Parse(a[2], inv),
-			Flags = int.Parse(a[3], inv),
+			VersionNumber = int.Parse(ints[0], inv),
+			DeclaredRecordCount = int.Parse(ints[1], inv),
+			DeclaredBodyCount = int.Parse(ints[2], inv),
+			Flags = int.Parse(ints[3], inv),
 			ProductId = product,
 			AcisVersion = acis,
 			Date = date,
-			UnitsScale = c.Length > 0 ? double.Parse(c[0], inv) : 1.0,
-			ResAbs = c.Length > 1 ? double.Parse(c[1], inv) : 1e-6,
-			ResNor = c.Length > 2 ? double.Parse(c[2], inv) : 1e-10
+			UnitsScale = doubles.Length > 0 ? double.Parse(doubles[0], inv) : 1.0,
+			ResAbs = doubles.Length > 1 ? double.Parse(doubles[1], inv) : 1e-6,
+			ResNor = doubles.Length > 2 ? double.Parse(doubles[2], inv) : 1e-10
 		};
 	}
 
