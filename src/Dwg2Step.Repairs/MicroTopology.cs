@@ -14,7 +14,6 @@ namespace Dwg2Step.Repairs;
 public sealed partial class MicroTopology
 {
     private readonly RepairContext _ctx;
-    private int _straightRepaired;
 
     public MicroTopology(RepairContext ctx)
     {
