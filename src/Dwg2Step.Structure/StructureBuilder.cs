@@ -11,8 +11,6 @@ namespace Dwg2Step.Structure;
 /// </summary>
 public static class StructureBuilder
 {
-    private const double SliverWidth = 0.01;
-
     public sealed record Result(
         ISolid? Body,
         int FacesBuilt,
@@ -554,7 +552,7 @@ public static class StructureBuilder
         Sab.Vec3 Column(int i)
         {
             var a = direction(i);
-            // Each column of the inverse is a row of the adjugate divided by the determinant.
+            // Each column of the inverse is a column of the adjugate divided by the determinant.
             var inverted = new Sab.Vec3(a.X, a.Y, a.Z) * (1 / det);
             return placement.ApplyToVector(transform.ApplyToVector(inverted));
         }
