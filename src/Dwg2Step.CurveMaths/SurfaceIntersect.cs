@@ -8,7 +8,7 @@ namespace Dwg2Step.CurveMaths;
 /// </summary>
 public static class SurfaceIntersect
 {
-    // Robust intersections for analytic+analytic and analytic+spline combinations.
+    // Intersections of analytic surface pairs only.
 
     /// <summary>Intersection curve of two surfaces through the given points, or null for unsupported pairs.</summary>
     public static ICurve? TryIntersect(ISurface? a, ISurface? b,
