@@ -8,9 +8,9 @@ using Dwg2Step.Core;
 namespace Dwg2Step.Step;
 
 /// <summary>
-/// Sammelt die Entitätszeilen des DATA-Abschnitts einer STEP-Datei.
-/// Referenzen werden strikt aufsteigend nummeriert. Gleiche Entitäten können
-/// dedupliziert und Plätze vorab reserviert werden.
+/// Collects the entity lines of a STEP file's DATA section.
+/// References are numbered strictly ascending. Equal entities can be
+/// deduplicated and places reserved in advance.
 /// </summary>
 internal sealed class StepBuilder
 {
