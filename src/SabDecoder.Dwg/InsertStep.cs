@@ -21,7 +21,7 @@ public sealed class InsertStep
     /// </summary>
     public int Column { get; init; }
 
-    /// <summary>The transform from the inner frame up into the enclosing one, rotation included (per <c>Col</c>/<c>Row</c>
+    /// <summary>The transform from the inner frame up into the enclosing one, rotation included (per <c>Column</c>/<c>Row</c>
     /// in expansion mode, matching AutoCAD's <c>EXPLODE</c>).</summary>
     public AffineTransform Transform { get; init; } = AffineTransform.Identity;
 
